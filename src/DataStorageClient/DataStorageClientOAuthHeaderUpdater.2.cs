@@ -8,7 +8,7 @@ using Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Model;
 namespace DataStorageClient
 {
     // OAuth - Interfaces update on header
-    public static class DataStorageClientOAuthHeaderUpdater
+    public static partial class DataStorageClientOAuthHeaderUpdater
     {
         /// <summary>
         /// Call before each request: the header is a single static value shared by all outgoing

@@ -11,13 +11,13 @@ namespace DataStorageClient
     /// Refreshes the OAUTH header on a proxy action just before the action is used to build a
     /// service proxy.
     /// </summary>
-    public class DataStorageClientOAuthHeaderUpdater
+    public static partial class DataStorageClientOAuthHeaderUpdater
     {
         /// <summary>
         /// Any failure, including one while reading the account's header values, is logged and
         /// rethrown as OAuthConnectionException carrying the service API version range.
         /// </summary>
-        public static void updateOAuthHeader(BasicHttpAction action, int clientType)
+        public static void updateOAuthHeader(BasicHttpAction action, int clientType = 1)
         {
             // The header is changed only for actions that are neither buffer nor stream actions;
             // for those two types this method leaves the headers as they are.

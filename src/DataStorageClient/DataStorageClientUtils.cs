@@ -5,7 +5,6 @@ using Autodesk.Revit.RS.Common;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
 using DataStorageServices;
-using Autodesk.BC.Services;
 using System.Threading;
 
 
@@ -49,6 +48,11 @@ namespace DataStorageClient
             JournalService.outputComment(e.Message);
         }
 
+        public static void LogException(Exception e)
+        {
+            LogMessage(e);
+        }
+
         /// <summary>
         /// Log the current service session token
         /// </summary>
@@ -84,7 +88,7 @@ namespace DataStorageClient
         /// exceeded the maximum number of retries
         /// </summary>
         /// <param name="bRecreate">recreate the directory if true</param>
-        public static bool DumpFolder(String strFolderPath, bool bRecreate)
+        public static bool DumpFolder(String strFolderPath, bool bRecreate = false)
         {
             const int MAX_TRIES = 10;
             int iRetryCount = 0;

@@ -10,8 +10,6 @@ using DataStorageServices;
 using System.Diagnostics;
 using System.Management;
 using System.IO;
-using Autodesk.Revit.RS.Common.ClientServer.Common;
-using Autodesk.Revit.RS.Common.Management;
 
 
 namespace DataStorageClient

@@ -4,20 +4,14 @@ using System.Collections.Generic;
 using System.Resources;
 using System.IO;
 
-using Autodesk.Revit.RS.DataStorage;
 using Autodesk.Revit.RS.Common.ClientServer.Proxy;
 using Autodesk.Revit.RS.Common.ClientServer.Proxy.Actions;
 using Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Model;
-using Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Access;
-using Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Upgrade;
-using Autodesk.Revit.RS.Common.ClientServer.ServiceContract.TransactionalSafety;
-using Autodesk.Revit.RS.Common.ClientServer.DataContract.ProductInformation;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Message;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks;
-using Autodesk.Revit.RS.Common.ClientServer.DataContract.TransactionalSafety;
 using RSCloudClient;
 
 namespace DataStorageClient

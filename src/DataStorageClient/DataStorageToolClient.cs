@@ -2,7 +2,6 @@ namespace DataStorageClient
 {
     using Autodesk.Bcg;
     using Autodesk.Revit.C4R;
-    using Autodesk.Revit.RS.Common.ClientServer.DataContract.AccessControl;
     using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
     using Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess;
     using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;

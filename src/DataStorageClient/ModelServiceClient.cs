@@ -12,30 +12,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.Bcg.Diagnostics;
 
-using Autodesk.Revit.RS.ServerDataStore;
 using Autodesk.Revit.RS.Common.Cache;
-using Autodesk.Revit.RS.Common.Client.Extension;
 using Autodesk.Revit.RS.Common.ClientServer;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
-using Autodesk.Revit.RS.Common.Exceptions;
-using Autodesk.Revit.RS.Common.Helpers;
-using Autodesk.Revit.RS.Common.Internal;
-using Autodesk.Revit.RS.Common.Internal.Extension;
-using Autodesk.Revit.RS.Common.Registry;
-using Autodesk.Revit.RS.Common.Result;
-using Autodesk.Revit.RS.Communication.Serialization.DataContract;
-using Autodesk.Revit.RS.ServerManagement.Communication.Serialization.DataContract;
-using Autodesk.Revit.RS.DataStore.Internal;
-using Autodesk.Revit.RS.DataStore.Services.ModelAccess;
-using Autodesk.Revit.RS.DataStore.Services.Social.Services.WCF;
 using Autodesk.Bcg;
 using DataStorageClient.Exceptions;
 using RSCloudClient;
-using RSCloudClient.Result;
 using Autodesk.Bcg.Http;
-using Autodesk.Revit.RS.UI.ServiceStubs;
 using RSCloudClient.Diagnostics;
 using Autodesk.Revit.C4R;
 using Microsoft.Practices.Unity;
@@ -46,13 +31,10 @@ using Amazon.SecurityToken;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.SecurityToken.Model;
-using Autodesk.Bcg.Http.ErrorHandling;
 using Autodesk.Revit.RS.Common.Client.Helper;
 using System.Runtime.ExceptionServices;
-using Autodesk.Revit.RS.DataStore.Services.ModelAccess.Internal;
 using Autodesk.Revit.DB.Collaborate;
 
-using CnWResult = Autodesk.Revit.RS.Common.TaskUtilities.Result;
 
 #endregion
 
@@ -426,6 +408,11 @@ namespace DataStorageClient
                 }
                 throw;
             }
+        }
+
+        public void ReadData(ServiceModelSessionToken serviceModelSessionToken, string resourceFileName, Guid latestEpisodeGuid, Uri signedUri, string strLocalDataFile)
+        {
+            DownloadFileFromRSStorage(serviceModelSessionToken, signedUri, strLocalDataFile);
         }
 
         public void EndReadData(ServiceModelSessionToken serviceModelSessionToken, ModelDataAccessToken dataAccessToken, Guid clientModelId)

@@ -91,6 +91,16 @@ namespace DataStorageClient
             return uri;
         }
 
+        public static Dictionary<string, Uri> GetDataURIsList(ServiceModelSessionToken serviceModelSessionToken, ModelDataAccessToken dataAccessToken, List<ModelDataResourceInfo> resourceInfosToRead)
+        {
+            Dictionary<string, Uri> uris = new Dictionary<string, Uri>();
+            foreach (ModelDataResourceInfo resourceInfo in resourceInfosToRead)
+            {
+                uris[resourceInfo.Revision + "|" + resourceInfo.ResourceId.ResourceNumber + "|" + resourceInfo.ResourceId.ResourceType] = GetDataURI(serviceModelSessionToken, dataAccessToken, resourceInfo);
+            }
+            return uris;
+        }
+
         public static void EndReadData(ServiceModelSessionToken serviceModelSessionToken, ModelDataAccessToken dataAccessToken, Guid clientModelGuid)
         {
             IClientProxy<IModelService> proxy = GetBufferedProxy(serviceModelSessionToken);

@@ -8,7 +8,6 @@ using Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess;
 using DataStorageClient.Exceptions;
 using Autodesk.Revit.DB.Collaborate;
 using DataStorageClient;
-using Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelService;
 using DataStorageServices;
 
 namespace DataStorageClient

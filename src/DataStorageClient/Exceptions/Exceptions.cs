@@ -3,7 +3,6 @@ using System.ServiceModel;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Authorization;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
-using DataStorageClient.Utility;
 using System;
 
 namespace DataStorageClient.Exceptions

@@ -1,5 +1,5 @@
 using Autodesk.Http;
-using Autodesk.Revit.CloudWorksharing.ModelOperations.RcmCodeRestructuringScaffold;
+using static Autodesk.Revit.CloudWorksharing.ModelOperations.RcmCodeRestructuringScaffold;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using RSCloudClient.Logging;

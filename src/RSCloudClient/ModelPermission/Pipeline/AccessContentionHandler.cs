@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Autodesk.Http.IO;
 using Autodesk.Http;
 using Autodesk.Http.Pipeline;
 using DataStorageClient;

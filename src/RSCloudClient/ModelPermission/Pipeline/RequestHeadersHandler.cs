@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.C4R.Model.Client.DataContracts;
 using Autodesk.Http;
-using Autodesk.Http.IO;
 using Autodesk.Http.Pipeline;
 using Autodesk.Revit.DB.Collaborate;
 using RSCloudClient.Http;

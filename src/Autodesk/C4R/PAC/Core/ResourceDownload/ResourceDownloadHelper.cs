@@ -1,4 +1,5 @@
 using Autodesk.RevitServer.Storage;
+using Autodesk.Bcg.Http;
 using DataStorageClient;
 using DataStorageClient.Exceptions;
 using System;

@@ -1,4 +1,3 @@
-using Autodesk.RevitServer.Management.Client.ObjectModel;
 using System;
 using System.Collections.Generic;
 
