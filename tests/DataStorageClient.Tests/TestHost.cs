@@ -31,6 +31,11 @@ namespace DataStorageClient.Tests
         public static string Folder { get; private set; }
         public static string ProjectGuid { get; } = Guid.NewGuid().ToString();
 
+        /// <summary>
+        /// A second user of the service, besides the signed-in one.
+        /// </summary>
+        public static CloudUser Colleague { get; private set; }
+
         private static CloudModelService Start()
         {
             Folder = Path.Combine(Path.GetTempPath(), "dsc-tests-" + Guid.NewGuid().ToString("N"));
@@ -60,6 +65,7 @@ namespace DataStorageClient.Tests
             HostSettings loaded = HostSettings.Load(Path.Combine(Folder, "settings.json"));
 
             CloudModelService service = CloudModelService.Start(loaded);
+            Colleague = service.AddUser("colleague", "colleague-access-token");
             Application = new Application();
             Application.ApplicationInitialized += RcmCodeRestructuringScaffold.HandleApplicationInitialized;
             Application.RaiseApplicationInitialized();
@@ -85,9 +91,22 @@ namespace DataStorageClient.Tests
 
         public static ServiceModelSessionToken Token(ModelIdentity identity, string modelPath, string operation = "Test")
         {
+            return TokenFor(Settings.UserId, Settings.UserName, Settings.AccessToken, identity, modelPath, operation);
+        }
+
+        /// <summary>
+        /// A session token of the colleague for the same model.
+        /// </summary>
+        public static ServiceModelSessionToken ColleagueToken(ServiceModelSessionToken token, string operation = "Test")
+        {
+            return TokenFor(Colleague.Id.ToString(), Colleague.Name, Colleague.AccessToken, token.ModelIdentity, token.ModelLocation.RelativePath, operation);
+        }
+
+        private static ServiceModelSessionToken TokenFor(string userId, string userName, string accessToken, ModelIdentity identity, string modelPath, string operation)
+        {
             var location = new ModelLocation(Settings.ServerName, modelPath, ModelLocationType.Server) { Region = Region };
             return DataStorageClientUtils.createServiceModelSessionToken(operation, ProjectGuid, identity, location,
-                Settings.UserId, Settings.UserName, Settings.AccessToken, Environment.MachineName);
+                userId, userName, accessToken, Environment.MachineName);
         }
 
         /// <summary>
