@@ -26,7 +26,7 @@ namespace CloudStandIn
         {
             Settings = settings;
             Bucket = "models";
-            AddUser(settings.UserName, settings.AccessToken);
+            _users.Add(new CloudUser(int.TryParse(settings.UserId, out int id) ? id : 1, settings.UserName, settings.AccessToken));
         }
 
         public HostSettings Settings { get; private set; }
@@ -64,7 +64,7 @@ namespace CloudStandIn
         {
             lock (_lock)
             {
-                var user = new CloudUser(_users.Count + 1, name, accessToken);
+                var user = new CloudUser(_users.Max(known => known.Id) + 1, name, accessToken);
                 _users.Add(user);
                 return user;
             }
