@@ -50,9 +50,13 @@ namespace CloudStandIn
                 }
                 if (request.PlaceRequest)
                 {
-                    foreach (long element in refused.Where(element => !model.EditingRequests.Any(entry => entry.ElementId == element && entry.RequesterId == user.Id)))
+                    foreach (long element in refused)
                     {
-                        model.EditingRequests.Add(new EditingRequestEntry(element, user.Id, model.ElementOwners[element]));
+                        int holder = model.ElementOwners[element];
+                        if (!model.EditingRequests.Any(entry => entry.ElementId == element && entry.RequesterId == user.Id && entry.OwnerId == holder))
+                        {
+                            model.EditingRequests.Add(new EditingRequestEntry(element, user.Id, holder));
+                        }
                     }
                 }
                 var updates = Commit<PermissionsElementCheckoutUpdateData>(model, request.BasePermTransactionId);
