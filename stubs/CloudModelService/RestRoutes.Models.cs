@@ -63,20 +63,17 @@ namespace CloudStandIn
             var users = new HashSet<int>(request?.Users ?? new List<int>());
             lock (_lock)
             {
-                int changes = 0;
+                model.CurrentPermissions();
                 foreach (long elementId in model.ElementOwners.Where(owner => users.Contains(owner.Value)).Select(owner => owner.Key).ToList())
                 {
-                    changes += model.ElementOwners.Remove(elementId) ? 1 : 0;
+                    model.ElementOwners.Remove(elementId);
                 }
                 foreach (int worksetId in model.WorksetOwners.Where(owner => users.Contains(owner.Value)).Select(owner => owner.Key).ToList())
                 {
-                    changes += model.WorksetOwners.Remove(worksetId) ? 1 : 0;
+                    model.WorksetOwners.Remove(worksetId);
                 }
-                changes += model.EditingRequests.RemoveAll(entry => users.Contains(entry.OwnerId) || users.Contains(entry.RequesterId));
-                if (changes > 0)
-                {
-                    model.PermissionsTransaction++;
-                }
+                model.EditingRequests.RemoveAll(entry => users.Contains(entry.OwnerId) || users.Contains(entry.RequesterId));
+                model.MovePermissionsOn();
                 return new RelinquishUsersResponse();
             }
         }
