@@ -124,10 +124,7 @@ namespace Autodesk.Revit.Config.Client
             {
                 using (HttpResponseMessage response = await Client.GetAsync(_configUri).ConfigureAwait(false))
                 {
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        throw new HttpRequestException("HttpRequestException: " + (int)response.StatusCode + " " + response.StatusCode + " from " + _configUri, null, response.StatusCode);
-                    }
+                    response.EnsureSuccessStatusCode();
                     return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
             }
