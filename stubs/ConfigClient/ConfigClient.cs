@@ -89,7 +89,7 @@ namespace Autodesk.Revit.Config.Client
             {
                 try
                 {
-                    _accessor.Logger.LogMessage("Start downloading Revit config from service");
+                    _accessor.Logger.LogMessage("Reading the cloud configuration");
                     _document = CloudConfigurationDocument.Parse(await _accessor.ReadAsync().ConfigureAwait(false));
                 }
                 catch (Exception e)

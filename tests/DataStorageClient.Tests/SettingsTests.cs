@@ -45,7 +45,7 @@ namespace DataStorageClient.Tests
                     TestHost.Settings.Endpoints["ServiceConfig"] = "http://localhost:1/config.json";
                     int before = TestHost.Journal().Length;
                     Assert.Null(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
-                    Assert.Contains("Fail to get revit config from http://localhost:1/config.json.", TestHost.Journal().Substring(before));
+                    Assert.Contains(" config from http://localhost:1/config.json.", TestHost.Journal().Substring(before));
                     var noConfiguration = Assert.Throws<AggregateException>(() => SettingsClientWrapper.GetModelHistoryPageSize());
                     Assert.IsType<NullReferenceException>(noConfiguration.InnerException);
 

@@ -5,6 +5,7 @@ using System.Runtime.Loader;
 using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.C4R.Model.Client.DataContracts;
+using Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess;
 using Autodesk.RevitServer.Storage;
 using DataStorageClient.Exceptions;
 using DataStorageClient.ModelPermission.DataContracts;
@@ -100,7 +101,7 @@ namespace DataStorageClient.Tests
             IDataStorage storage = DataStorageProvider.Instance.GetStorageProvider("S3");
 
             Assert.Same(storage, DataStorageProvider.Instance.GetStorageProvider("S3"));
-            Assert.Same(storage, DataStorageProvider.Instance.GetStorageProvider((Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess.RevitServerStorageConfiguration)null));
+            Assert.Same(storage, DataStorageProvider.Instance.GetStorageProvider((RevitServerStorageConfiguration)null));
             // Another name builds its provider anew; the storage stand-in has only "S3".
             Assert.Throws<NotSupportedException>(() => DataStorageProvider.Instance.GetStorageProvider("Other"));
         }
