@@ -89,7 +89,7 @@ namespace Autodesk.Revit.Config.Client
             {
                 try
                 {
-                    _accessor.Logger.LogMessage("Start downloading Revit config from service");
+                    _accessor.Logger.LogMessage("Reading the cloud configuration");
                     _document = CloudConfigurationDocument.Parse(await _accessor.ReadAsync().ConfigureAwait(false));
                 }
                 catch (Exception e)
@@ -124,10 +124,7 @@ namespace Autodesk.Revit.Config.Client
             {
                 using (HttpResponseMessage response = await Client.GetAsync(_configUri).ConfigureAwait(false))
                 {
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        throw new HttpRequestException("HttpRequestException: " + (int)response.StatusCode + " " + response.StatusCode + " from " + _configUri, null, response.StatusCode);
-                    }
+                    response.EnsureSuccessStatusCode();
                     return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
             }
