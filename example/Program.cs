@@ -14,7 +14,7 @@ namespace Example
     /// <summary>
     /// Does the host's part: starts the cloud model service stand-in, raises the host's
     /// "application initialized" event so the library captures the host's services, then creates
-    /// a model, saves one resource to central and finds the model again.
+    /// a model, saves one resource to central, finds the model again and reads the resource back.
     /// </summary>
     public static class Program
     {
@@ -51,6 +51,17 @@ namespace Example
 
                 Console.WriteLine("Located the model at " + DataStorageDataClient.LocateModel(token)
                     + "; it exists: " + DataStorageDataClient.ModelExists(token));
+
+                var reader = new ModelServiceClient();
+                var noLocalVersion = new ModelVersion(new VersionNumber(), new ModelHistoryCheckInfo(EpisodeGuid.Invalid, GUIDValue.Invalid));
+                var resources = reader.BeginReadData(token, noLocalVersion, out ModelDataAccessToken readAccess, out _, ReadDataOption.ReadAllModelData);
+                foreach (var resource in resources)
+                {
+                    string readFile = Path.Combine(Path.GetTempPath(), "ReadBack", resource.Key.ResourceFileName);
+                    reader.ReadData(token, readAccess, resource.Key, readFile);
+                    Console.WriteLine("Read back " + resource.Key.ResourceFileName + " of version " + resource.Key.Revision + ": " + File.ReadAllText(readFile));
+                }
+                reader.EndReadData(token, readAccess, Guid.Empty);
             }
             return 0;
         }

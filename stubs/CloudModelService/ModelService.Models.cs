@@ -175,10 +175,7 @@ namespace CloudStandIn
         /// </summary>
         private ModelDataAccessToken OpenWriteSession(CloudModel model, CloudUser user)
         {
-            if (model.ActiveWrite != null && model.ActiveWrite.User != user)
-            {
-                throw Fault<ModelAccessContentionFault>("The central model is busy: " + model.ActiveWrite.User.Name + " is writing to it.");
-            }
+            RefuseOtherWriter(model, user);
             model.ActiveWrite = new WriteSession(Guid.NewGuid(), user, model.LatestVersionNumber);
             return new ModelDataAccessToken(new GUIDValue(model.ActiveWrite.AccessGuid), new EpisodeGuid(new GUIDValue(model.CreationEpisode)));
         }
