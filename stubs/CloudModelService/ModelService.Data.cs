@@ -23,7 +23,8 @@ namespace CloudStandIn
         /// Lists the resources to read, by the version that wrote them: all resources of the
         /// version read, or those written since the caller's local version plus, with size 0,
         /// those deleted since. A URI is signed for each listed resource. When nothing changed
-        /// the caller gets the no-update token.
+        /// the caller gets the no-update token; conflicts are possible when changes are read onto
+        /// a local version.
         /// </summary>
         public ModelDataResourceMap BeginReadData(ServiceModelSessionToken sessionToken, ModelVersion localModelVersion, ModelVersion requestedToModelVersion, out ModelDataAccessToken dataAccessToken, out bool possibleConflictsExist, ReadDataOption readDataOption)
         {
@@ -74,7 +75,7 @@ namespace CloudStandIn
             StoredResource resource;
             lock (_lock)
             {
-                resource = Resource(ReadSession(model, request.DataAccessToken, user), request.ResourceInfoToRead);
+                resource = Resource(OpenRead(model, request.DataAccessToken, user), request.ResourceInfoToRead);
             }
             return new ReadDataResponseMessage { Stream = File.OpenRead(FileSystemStorage.ObjectPath(resource.ObjectKey)) };
         }
@@ -88,7 +89,7 @@ namespace CloudStandIn
             CloudModel model = Model(sessionToken, out CloudUser user);
             lock (_lock)
             {
-                ReadSession session = ReadSession(model, dataAccessToken, user);
+                ReadSession session = OpenRead(model, dataAccessToken, user);
                 StoredResource resource = Resource(session, resourceInfo);
                 return session.Signed.Remove(resource.Info, out Uri signed) ? signed : SignedUri(resource);
             }
@@ -101,7 +102,7 @@ namespace CloudStandIn
             {
                 if (dataAccessToken.AccessGuid != ModelDataAccessToken.ModelDataAccessNoUpdateToken.AccessGuid)
                 {
-                    model.Reads.Remove(ReadSession(model, dataAccessToken, user).AccessGuid);
+                    model.Reads.Remove(OpenRead(model, dataAccessToken, user).AccessGuid);
                 }
             }
         }
@@ -282,9 +283,9 @@ namespace CloudStandIn
         }
 
         /// <summary>
-        /// The read the data access token names.
+        /// The open read the data access token names.
         /// </summary>
-        private static ReadSession ReadSession(CloudModel model, ModelDataAccessToken dataAccessToken, CloudUser user)
+        private static ReadSession OpenRead(CloudModel model, ModelDataAccessToken dataAccessToken, CloudUser user)
         {
             if (dataAccessToken == null || !model.Reads.TryGetValue(dataAccessToken.AccessGuid.GUID, out ReadSession session) || session.User != user)
             {
