@@ -19,9 +19,9 @@ namespace Autodesk.Revit.Config.Client
         void LogMessage(string message);
     }
 
-    public abstract class RevitConfigSettingsAccessor
+    public abstract class ConfigSettingsAccessor
     {
-        protected RevitConfigSettingsAccessor(ILogger logger)
+        protected ConfigSettingsAccessor(ILogger logger)
         {
             Logger = logger;
         }
@@ -34,10 +34,10 @@ namespace Autodesk.Revit.Config.Client
     public class RevitCloudClientSettingsWrapper
     {
         private static readonly HttpClient Client = new HttpClient();
-        private readonly RevitConfigSettingsAccessor _accessor;
+        private readonly ConfigSettingsAccessor _accessor;
         private CloudConfigurationDocument _document;
 
-        public RevitCloudClientSettingsWrapper(RevitConfigSettingsAccessor accessor)
+        public RevitCloudClientSettingsWrapper(ConfigSettingsAccessor accessor)
         {
             _accessor = accessor;
         }
@@ -45,9 +45,9 @@ namespace Autodesk.Revit.Config.Client
         public static string ModelPermissionsServiceName => "model";
         public static string VersioningServiceName => "versioning";
 
-        public static RevitConfigSettingsAccessor CreateRevitConfigSettingsFileAccessor(ILogger logger) => new FileAccessor(logger);
+        public static ConfigSettingsAccessor CreateRevitConfigSettingsFileAccessor(ILogger logger) => new FileAccessor(logger);
 
-        public static RevitConfigSettingsAccessor CreateRevitConfigSettingsServiceAccessor(ILogger logger, Uri configUri) => new ServiceAccessor(logger, configUri);
+        public static ConfigSettingsAccessor CreateRevitConfigSettingsServiceAccessor(ILogger logger, Uri configUri) => new ServiceAccessor(logger, configUri);
 
         public bool AcquiredRevitConfiguration() => _document != null;
 
@@ -100,7 +100,7 @@ namespace Autodesk.Revit.Config.Client
             return _document;
         }
 
-        private class FileAccessor : RevitConfigSettingsAccessor
+        private class FileAccessor : ConfigSettingsAccessor
         {
             public FileAccessor(ILogger logger) : base(logger) { }
 
@@ -111,7 +111,7 @@ namespace Autodesk.Revit.Config.Client
             }
         }
 
-        private class ServiceAccessor : RevitConfigSettingsAccessor
+        private class ServiceAccessor : ConfigSettingsAccessor
         {
             private readonly Uri _configUri;
 
