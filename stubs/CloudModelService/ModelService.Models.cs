@@ -76,10 +76,7 @@ namespace CloudStandIn
             CloudModel model = Model(request.SessionToken, out CloudUser user);
             lock (_lock)
             {
-                if (request.TargetVersion != null && request.TargetVersion.isValid() && request.TargetVersion.Minor != model.LatestVersionNumber + 1)
-                {
-                    throw Fault<ModelHasNewVersionFault>("The central model is at version " + model.LatestVersionNumber + ".");
-                }
+                CheckNextVersion(model, request.TargetVersion);
                 return new SaveResponseMessage { DataAccessToken = OpenWriteSession(model, user) };
             }
         }

@@ -152,10 +152,7 @@ namespace CloudStandIn
         /// </summary>
         private static void Begin(CloudModel model, CloudUser user)
         {
-            if (model.ActiveWrite != null && model.ActiveWrite.User != user)
-            {
-                throw Fault<ModelAccessContentionFault>("The central model is busy: " + model.ActiveWrite.User.Name + " is writing to it.");
-            }
+            RefuseOtherWriter(model, user);
             model.CurrentPermissions();
         }
 
