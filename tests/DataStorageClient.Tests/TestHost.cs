@@ -86,7 +86,7 @@ namespace DataStorageClient.Tests
         {
             HostSettings saved = JsonConvert.DeserializeObject<HostSettings>(JsonConvert.SerializeObject(Settings));
             change(Settings);
-            return new Restore(() => JsonConvert.PopulateObject(JsonConvert.SerializeObject(saved), Settings));
+            return new Restore(() => JsonConvert.PopulateObject(JsonConvert.SerializeObject(saved), Settings, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace }));
         }
 
         public static ServiceModelSessionToken Token(ModelIdentity identity, string modelPath, string operation = "Test")
