@@ -131,17 +131,7 @@ namespace CloudStandIn
             {
                 session = Session(model, request.DataAccessToken, user);
             }
-            string key = null;
-            if (request.ResourceWriteAction != ModelDataResourceWriteAction.DELETE)
-            {
-                key = model.StoragePrefix + "objects/" + Guid.NewGuid().ToString("N");
-                string objectPath = FileSystemStorage.ObjectPath(key);
-                Directory.CreateDirectory(Path.GetDirectoryName(objectPath));
-                using (FileStream target = File.Create(objectPath))
-                {
-                    request.Stream.CopyTo(target);
-                }
-            }
+            string key = request.ResourceWriteAction == ModelDataResourceWriteAction.DELETE ? null : PutObject(model, request.Stream);
             lock (_lock)
             {
                 session.Pending[request.ModelDataResourceFileName] = new PendingResource(request.ModelDataResourceFileName, request.ResourceIdToWrite, request.ResourceWriteAction, key);

@@ -88,13 +88,7 @@ namespace CloudStandIn
         {
             CloudModel model = Model(request.SessionToken, out CloudUser user);
             WriteSession session = Session(model, request.DataAccessToken, user);
-            string key = model.StoragePrefix + "objects/" + Guid.NewGuid().ToString("N");
-            string objectPath = FileSystemStorage.ObjectPath(key);
-            Directory.CreateDirectory(Path.GetDirectoryName(objectPath));
-            using (FileStream target = File.Create(objectPath))
-            {
-                request.Stream.CopyTo(target);
-            }
+            string key = PutObject(model, request.Stream);
             lock (_lock)
             {
                 session.Pending[request.ApplicationId] = new PendingResource(request.ApplicationId, null, ModelDataResourceWriteAction.CREATE, key);
@@ -149,6 +143,21 @@ namespace CloudStandIn
             CloudModel model = Model(sessionToken, out _);
             string prefix = model.StoragePrefix + "objects/";
             return Credentials(prefix + "{0}", prefix);
+        }
+
+        /// <summary>
+        /// Puts the stream into storage as a new object of the model; gives the object's key.
+        /// </summary>
+        private static string PutObject(CloudModel model, Stream stream)
+        {
+            string key = model.StoragePrefix + "objects/" + Guid.NewGuid().ToString("N");
+            string objectPath = FileSystemStorage.ObjectPath(key);
+            Directory.CreateDirectory(Path.GetDirectoryName(objectPath));
+            using (FileStream target = File.Create(objectPath))
+            {
+                stream.CopyTo(target);
+            }
+            return key;
         }
 
         private static DataWritingCredentials Credentials(string path, string keyPrefix)
