@@ -131,7 +131,7 @@ namespace CloudStandIn
             CloudModel model = FindModel(modelId);
             if (model == null || !Guid.TryParse(projectGuid, out Guid projectId) || !Guid.TryParse(model.ProjectGuid, out Guid modelProject) || projectId != modelProject)
             {
-                throw new RestError(HttpStatusCode.NotFound, "ModelMissing", "The central model is missing (GUID" + modelId + ")");
+                throw new RestError(HttpStatusCode.NotFound, "ModelMissing", MissingModel(modelId).Message);
             }
             return model;
         }
