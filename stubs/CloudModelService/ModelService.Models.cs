@@ -120,7 +120,7 @@ namespace CloudStandIn
 
         /// <summary>
         /// Credentials to put one resource of the open save or write into storage, at the exact
-        /// key of their Path.
+        /// key of their Path; a resource of size 0 is taken as an empty object.
         /// </summary>
         public DataWritingCredentials GetDataWritingCredentials(ServiceModelSessionToken sessionToken, ModelDataAccessToken dataAccessToken, ModelDataResourceId resourceId, string resourceFileName, long resourceSize, ModelDataResourceWriteAction writeAction)
         {
@@ -128,7 +128,7 @@ namespace CloudStandIn
             lock (_lock)
             {
                 WriteSession session = Session(model, dataAccessToken, user);
-                string key = model.StoragePrefix + "objects/" + Guid.NewGuid().ToString("N");
+                string key = resourceSize == 0 ? PutObject(model, Stream.Null) : model.StoragePrefix + "objects/" + Guid.NewGuid().ToString("N");
                 session.Pending[resourceFileName] = new PendingResource(resourceFileName, resourceId, writeAction, key);
                 return Credentials(key, key);
             }

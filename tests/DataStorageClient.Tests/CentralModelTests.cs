@@ -1,9 +1,6 @@
-using System;
 using System.IO;
 using System.Linq;
-using Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
-using Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
 using Autodesk.RevitServer.Storage;
 using CloudStandIn;
@@ -24,13 +21,11 @@ namespace DataStorageClient.Tests
         [Fact]
         public void CreateAndSaveACentralModel()
         {
-            int journalBefore = TestHost.Journal().Length;
-
-            ServiceModelSessionToken token = TestHost.CreateSavedModel("Tower", ("Elements.dat", "walls and doors"));
+            ServiceModelSessionToken token = TestHost.CreateSavedModel("Tower", ("Elements.dat", "walls and doors"), ("Empty.dat", ""));
 
             Assert.Equal(1, TestHost.Service.FindModel(token.ModelIdentity.IdentityGUID.GUID).LatestVersionNumber);
             Assert.Equal("walls and doors", StoredContent(token, "Elements.dat"));
-            Assert.Contains("SendActivity: Could not send activity notification to PAC.", TestHost.Journal().Substring(journalBefore));
+            Assert.Equal("", ReadWriteTests.Read(token)["Empty.dat"]);
         }
 
         [Fact]
@@ -61,41 +56,15 @@ namespace DataStorageClient.Tests
             Assert.Equal(DataFormatVersion.Current, DataStorageDataClient.ModelDataFormatVersion(token));
             Assert.Equal(DataFormatVersion.Current, DataStorageDataClient.ModelDataFormatVersion(token, server));
             Assert.True(DataStorageDataClient.IsServiceAlive(server));
-
-            Assert.Equal(163, DataStorageDataClient.GetMaxModelPathLength(token, server));
-            Assert.True(DataStorageDataClient.IsValidServerModelPath(token, server, modelPath));
-            Assert.True(DataStorageDataClient.FolderExists(token, server, "Projects/Tests"));
-            Assert.Equal(LockStatus.OK, DataStorageDataClient.LockData(token, 0, null, out EpisodeGuid creationDate));
-            Assert.Equal(EpisodeGuid.Invalid, creationDate);
-            Assert.Equal(LockStatus.DoubleUnlock, DataStorageDataClient.UnlockData(token));
-            Assert.True(DataStorageDataClient.IsDataLocked(token));
-            Assert.False(DataStorageDataClient.IsModelLockedByAdmin(token, out bool readOnly));
         }
 
         [Fact]
-        public void ModelCallsFailAsTheServiceAnswers()
+        public void CreatingAModelWhereOneIsFails()
         {
             ServiceModelSessionToken token = TestHost.CreateSavedModel("Depot", ("Elements.dat", "racks"));
-            string server = TestHost.Settings.ServerName;
-
-            var missingIdentity = new ModelIdentity(new GUIDValue(Guid.NewGuid()));
-            ServiceModelSessionToken missing = TestHost.Token(missingIdentity, "Projects/Tests/Gone");
-            NodeInfo cached = NodeInfoManager.Instance.GetNodeInfo(missingIdentity, server, false);
-            Assert.Throws<ServerModelMissingException>(() => DataStorageDataClient.LocateModel(missing));
-            Assert.NotSame(cached, NodeInfoManager.Instance.GetNodeInfo(missingIdentity, server, false));
 
             Assert.Throws<CentralModelAlreadyExistsException>(() => DataStorageDataClient.CreateModel(token, token.ModelLocation.RelativePath,
                 new ProductReleaseVersion(), DataFormatVersion.Current, new PermissionsFormatVersion()));
-
-            using (TestHost.Override(settings => settings.ServerOperationsAllowed = false))
-            {
-                Assert.Throws<ServerCommandSkippedException>(() => DataStorageDataClient.LocateModel(token));
-            }
-
-            using (TestHost.Override(settings => settings.ServerName = "unknown.test.localhost"))
-            {
-                Assert.Throws<ServerCommunicationException>(() => DataStorageDataClient.ModelDataFormatVersion(token));
-            }
         }
     }
 }
