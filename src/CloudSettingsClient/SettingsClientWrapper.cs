@@ -364,10 +364,7 @@ namespace CloudSettingsClient
         {
             try
             {
-                // Uses the cached wrapper directly without calling GetCloudSettings first. If
-                // nothing has loaded it yet, the resulting exception is logged and null is
-                // returned.
-                return await rvtCloudSettingsWrapper.GetInsightServerEndpointAsync();
+                return await GetCloudSettings().GetInsightServerEndpointAsync();
             }
             catch (Exception ex)
             {
@@ -385,7 +382,7 @@ namespace CloudSettingsClient
         {
             try
             {
-                return await rvtCloudSettingsWrapper.GetInsightHealthEndpointAsync();
+                return await GetCloudSettings().GetInsightHealthEndpointAsync();
             }
             catch (Exception ex)
             {
@@ -403,7 +400,7 @@ namespace CloudSettingsClient
         {
             try
             {
-                return await rvtCloudSettingsWrapper.GetInsightSupportURLsAsync();
+                return await GetCloudSettings().GetInsightSupportURLsAsync();
             }
             catch (Exception ex)
             {

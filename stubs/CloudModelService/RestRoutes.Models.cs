@@ -136,9 +136,9 @@ namespace CloudStandIn
 
         /// <summary>
         /// The resources of the model at the version, grouped by the timeline version each was
-        /// written at, and a token to read them.
+        /// written at, and a token that opens a read of that version for the user.
         /// </summary>
-        private ReadDataResponse RestReadData(CloudModel model, string timelineVersion)
+        private ReadDataResponse RestReadData(CloudModel model, CloudUser user, string timelineVersion)
         {
             lock (_lock)
             {
@@ -146,9 +146,11 @@ namespace CloudStandIn
                 {
                     throw new RestError(HttpStatusCode.BadRequest, null, "The model has no version " + timelineVersion);
                 }
+                var session = new ReadSession(Guid.NewGuid(), user, model.Versions[number - 1]);
+                model.Reads.Add(session.AccessGuid, session);
                 var response = new ReadDataResponse
                 {
-                    DataAccessToken = new DataAccessToken { AccessGuid = Guid.NewGuid(), ModelCreationEpisode = model.CreationEpisode }
+                    DataAccessToken = new DataAccessToken { AccessGuid = session.AccessGuid, ModelCreationEpisode = model.CreationEpisode }
                 };
                 foreach (var written in model.Versions[number - 1].Resources.GroupBy(resource => resource.Info.TimelineVersion))
                 {

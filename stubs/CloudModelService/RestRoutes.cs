@@ -1,9 +1,11 @@
 // The cloud model service stand-in's REST routes, served over HTTP on 127.0.0.1 from the same
-// state as its service contract. Every request must carry the bearer access token of a user the
-// service knows; errors are answered as JSON { "Code": ..., "Message": ... } with the status the
-// model clients map.
+// state as its service contract, under any leading path. Every request must carry the bearer
+// access token of a user the service knows; errors are answered as JSON { "Code": ..., "Message": ... }
+// with the status the model clients map. The path of the settings' ServiceConfig endpoint serves
+// the configuration file the settings name.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -52,12 +54,18 @@ namespace CloudStandIn
 
         private void ServeRest(HttpListenerContext context)
         {
+            if (Settings.Endpoints.TryGetValue("ServiceConfig", out string configUrl) && context.Request.Url.AbsolutePath == new Uri(configUrl).AbsolutePath)
+            {
+                ServeConfiguration(context.Response);
+                return;
+            }
             RestResponse result;
             try
             {
                 CloudUser user = RestUser(context.Request.Headers["Authorization"])
                     ?? throw new RestError(HttpStatusCode.Unauthorized, null, "The request does not carry the access token of a signed-in user.");
                 string[] segments = context.Request.Url.AbsolutePath.Trim('/').Split('/');
+                segments = segments.Skip(Math.Max(0, segments.Length - 5)).ToArray();
                 if (segments.Length != 5 || segments[0] != "projects" || segments[2] != "models")
                 {
                     throw new RestError(HttpStatusCode.NotFound, "RouteNotFound", "No route " + context.Request.Url.AbsolutePath);
@@ -76,7 +84,7 @@ namespace CloudStandIn
                         result = RestQueryPermissions(model, JsonConvert.DeserializeObject<GetAllPermissionsRequest>(body), context.Request.Headers["If-None-Match"]);
                         break;
                     case "GET data":
-                        result = RestReadData(model, context.Request.QueryString["timelineVersion"]);
+                        result = RestReadData(model, user, context.Request.QueryString["timelineVersion"]);
                         break;
                     case "POST versions:restore":
                         result = RestRestoreModel(model, user, JsonConvert.DeserializeObject<RestoreModelRequest>(body));
@@ -109,6 +117,26 @@ namespace CloudStandIn
                 response.ContentType = "application/json";
                 response.ContentLength64 = bytes.Length;
                 response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            response.Close();
+        }
+
+        /// <summary>
+        /// The configuration file the settings name; 404 while it is missing.
+        /// </summary>
+        private void ServeConfiguration(HttpListenerResponse response)
+        {
+            string file = Settings.FullPath(Settings.ConfigurationFile);
+            if (File.Exists(file))
+            {
+                byte[] bytes = File.ReadAllBytes(file);
+                response.ContentType = "application/json";
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            else
+            {
+                response.StatusCode = (int)HttpStatusCode.NotFound;
             }
             response.Close();
         }

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.C4R.Model.Client.DataContracts;
+using Autodesk.C4R.PAC.Core.ResourceDownload;
 using Autodesk.Http;
 using Autodesk.Http.Pipeline;
 using Autodesk.Revit.DB.Collaborate;
@@ -20,6 +21,7 @@ using RSCloudClient.ModelData;
 using RSCloudClient.ModelPermission;
 using RSCloudClient.ModelPermission.Pipeline;
 using RSCloudClient.ModelVersion;
+using RSCloudClient.SignedUriHelper;
 using Xunit;
 
 namespace DataStorageClient.Tests
@@ -115,6 +117,12 @@ namespace DataStorageClient.Tests
             Assert.Equal(new[] { ("Elements.dat", 1, 5UL), ("Views.dat", 2, 18UL) },
                 resources.Select(r => (r.Key.ResourceFileName, r.Key.TimelineVersion, r.Value.ResourceSize)).OrderBy(r => r.Item1));
             Assert.Equal(Model(token).CreationEpisode, access.ModelCreationEpisode.GUIDValue.GUID);
+
+            var (earlier, earlierAccess) = await new ModelDataClient(TestHost.Region).BeginReadDataAtTimelineVersion(Project, ModelGuid(token), 1);
+            string file = Path.Combine(TestHost.Folder, Guid.NewGuid().ToString("N"));
+            new ResourceDownloadHelper(earlier, earlierAccess).Download(new ResourceToDownload
+                { ResourceInfo = earlier.Single(r => r.Key.ResourceFileName == "Views.dat").Key, LocalDataFile = file, SessionToken = token, ModelDataAccessToken = earlierAccess });
+            Assert.Equal("plans", File.ReadAllText(file));
         }
 
         [Fact]
@@ -131,8 +139,12 @@ namespace DataStorageClient.Tests
         }
 
         [Fact]
-        public void ProvidersGiveOneClientPerRegion()
+        public async Task ProvidersGiveOneClientPerRegion()
         {
+            ServiceModelSessionToken token = TestHost.CreateSavedModel("Fort", ("Elements.dat", "walls"));
+            Model(token).ElementOwners[5] = TestHost.Colleague.Id;
+            Assert.Equal(new[] { "colleague" }, await new ModelPermissionClient("FEDRAMP").GetUsersWithPermissions(Project, ModelGuid(token)));
+
             var versioning = VersioningClientProvider.Instance;
             Assert.NotNull(versioning.GetClient("US"));
             Assert.Same(versioning.GetClient("US"), versioning.GetClient("US"));

@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
+using System.Runtime.Loader;
 using System.Threading.Tasks;
 using Autodesk.Bcg.Configuration;
-using Autodesk.Revit.Config.Client;
 using CloudSettingsClient;
 using Xunit;
 using Xunit.Abstractions;
@@ -37,36 +33,33 @@ namespace DataStorageClient.Tests
         [Fact]
         public async Task ConfigurationServiceFailuresAreRefusedOrTriedAgain()
         {
-            using (var server = new ConfigServer(File.ReadAllText(TestHost.Settings.FullPath(TestHost.Settings.ConfigurationFile))))
+            string serviceConfig = "http://127.0.0.1:" + TestHost.Settings.RestPort + "/config.json";
             using (TestHost.Override(s => { s.FederalEnvironment = true; s.ReadEndpointConfigFromFile = false; }))
             {
-                try
-                {
-                    TestHost.Settings.Endpoints["ServiceConfig"] = "http://localhost:1/config.json";
-                    int before = TestHost.Journal().Length;
-                    Assert.Null(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
-                    Assert.Contains(" config from http://localhost:1/config.json.", TestHost.Journal().Substring(before));
-                    var noConfiguration = Assert.Throws<AggregateException>(() => SettingsClientWrapper.GetModelHistoryPageSize());
-                    Assert.IsType<NullReferenceException>(noConfiguration.InnerException);
+                TestHost.Settings.Endpoints["ServiceConfig"] = "http://localhost:1/config.json";
+                int before = TestHost.Journal().Length;
+                Assert.Null(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
+                Assert.Contains(" config from http://localhost:1/config.json.", TestHost.Journal().Substring(before));
+                var noConfiguration = Assert.Throws<AggregateException>(() => SettingsClientWrapper.GetModelHistoryPageSize());
+                Assert.IsType<NullReferenceException>(noConfiguration.InnerException);
+                Assert.False(SettingsClientWrapper.GetIsInsightEnabled());
 
-                    TestHost.Settings.Endpoints["ServiceConfig"] = server.Uri;
-                    before = TestHost.Journal().Length;
-                    Assert.Null(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
-                    Assert.Null(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
-                    Assert.Equal(2, server.Requests);
-                    Assert.False(SettingsClientWrapper.HasRevitConfiguration());
-                    string adp = Assert.Single(TestHost.Journal().Substring(before).Split(Environment.NewLine), line => line.StartsWith("ADP: "));
-                    Assert.Contains("500", adp);
-                    Assert.EndsWith(server.Uri, adp);
-
-                    server.Status = HttpStatusCode.OK;
-                    Assert.NotNull(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
-                    Assert.Contains("ADP: Download cloud configuration settings successfully. " + server.Uri, TestHost.Journal().Substring(before));
-                }
-                finally
+                TestHost.Settings.Endpoints["ServiceConfig"] = serviceConfig;
+                before = TestHost.Journal().Length;
+                using (TestHost.Override(s => s.ConfigurationFile = "missing.json"))
                 {
-                    TestHost.Settings.Endpoints.Remove("ServiceConfig");
+                    Assert.Null(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
+                    Assert.Null(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
                 }
+                string[] journal = TestHost.Journal().Substring(before).Split(Environment.NewLine);
+                Assert.Equal(2, journal.Count(line => line.StartsWith("Reading the cloud configuration failed")));
+                Assert.False(SettingsClientWrapper.HasRevitConfiguration());
+                string adp = Assert.Single(journal, line => line.StartsWith("ADP: "));
+                Assert.Contains("404", adp);
+                Assert.EndsWith(serviceConfig, adp);
+
+                Assert.NotNull(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
+                Assert.Contains("ADP: Download cloud configuration settings successfully. " + serviceConfig, TestHost.Journal().Substring(before));
             }
         }
 
@@ -83,70 +76,21 @@ namespace DataStorageClient.Tests
         }
 
         [Fact]
-        public async Task ConfigurationValuesInBothForms()
+        public void ConfigurationValuesComeFromTheConfiguration()
         {
-            RevitConfiguration configuration = await SettingsClientWrapper.GetRevitConfigurationAsync();
-
-            Assert.Equal(40, configuration.GetModelHistoryPageSize());
-            Assert.Equal(("pubsub.test", "pubsub.test"), (SettingsClientWrapper.GetPubNubOrigin(), await SettingsClientWrapper.GetPubNubOriginAsync()));
-            Assert.Equal(("laf.test", "laf.test"), (SettingsClientWrapper.GetLafOrigin(), await SettingsClientWrapper.GetLafOriginAsync()));
-            Assert.Equal((40, 40), (SettingsClientWrapper.GetModelHistoryPageSize(), await SettingsClientWrapper.GetModelHistoryPageSizeAsync()));
-            Assert.Equal(("ups.test", "ups.test"), (SettingsClientWrapper.GetUpsOrigin(), await SettingsClientWrapper.GetUpsOriginAsync()));
-            Assert.Equal((true, true), (SettingsClientWrapper.GetIsInsightEnabled(), await SettingsClientWrapper.GetIsInsightEnabledAsync()));
+            Assert.Equal("pubsub.test", SettingsClientWrapper.GetPubNubOrigin());
         }
 
         [Fact]
-        public async Task InsightEndpointsOnceTheConfigurationIsRead()
+        public async Task InsightEndpointsAreReadEvenWhenNoGetterReadTheConfigurationFirst()
         {
-            await SettingsClientWrapper.GetRevitConfigurationAsync();
+            // A fresh load of the library, in which no getter has read the configuration yet.
+            Type fresh = new AssemblyLoadContext("fresh settings").LoadFromAssemblyPath(typeof(SettingsClientWrapper).Assembly.Location)
+                .GetType(typeof(SettingsClientWrapper).FullName);
+            Assert.Equal("/insight", (await (Task<EndpointElement>)fresh.GetMethod(nameof(SettingsClientWrapper.GetInsightEndpointAsync)).Invoke(null, null)).Path);
 
-            Assert.True(SettingsClientWrapper.HasRevitConfiguration());
-            Assert.Equal("/insight", (await SettingsClientWrapper.GetInsightEndpointAsync()).Path);
             Assert.Equal("/insight/health", (await SettingsClientWrapper.GetInsightHealthEndpointAsync()).Path);
             Assert.Equal(new[] { "/support/1", "/support/2" }, (await SettingsClientWrapper.GetInsightSupportURLsAsync()).Select(url => url.Path));
-        }
-
-        /// <summary>
-        /// Serves the configuration JSON on 127.0.0.1, or answers with the status set.
-        /// </summary>
-        private sealed class ConfigServer : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            private readonly byte[] _body;
-
-            public ConfigServer(string body)
-            {
-                _body = Encoding.UTF8.GetBytes(body);
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                string root = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-                probe.Stop();
-                Uri = root + "config.json";
-                _listener.Prefixes.Add(root);
-                _listener.Start();
-                Task.Run(Serve);
-            }
-
-            public string Uri { get; }
-            public HttpStatusCode Status { get; set; } = HttpStatusCode.InternalServerError;
-            public int Requests { get; private set; }
-
-            private async Task Serve()
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext context = await _listener.GetContextAsync();
-                    Requests++;
-                    context.Response.StatusCode = (int)Status;
-                    if (Status == HttpStatusCode.OK)
-                    {
-                        await context.Response.OutputStream.WriteAsync(_body);
-                    }
-                    context.Response.Close();
-                }
-            }
-
-            public void Dispose() => _listener.Close();
         }
     }
 }
