@@ -1,6 +1,7 @@
 // Stand-in for the service-contract proxy layer: it hands out buffered, streamed, fast and
 // long-running proxies that reach, in process, the service registered under the target node's
-// name. A node with no service behaves like an unreachable endpoint.
+// name. A node with no service behaves like an unreachable endpoint. There is one action of each
+// kind per node; a proxy carries the OAUTH header values of its node's action of its kind.
 using System;
 using System.Collections.Concurrent;
 using System.Net;
@@ -109,12 +110,15 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy
 
     /// <summary>
     /// The channel a proxy calls through: it finds the service under the target node on each call
-    /// and lets the service know which kind of proxy the call came through.
+    /// and lets the service know which kind of proxy the call came through and the OAUTH header
+    /// values it carries.
     /// </summary>
     public class ServiceChannel<T> : DispatchProxy where T : class
     {
         [ThreadStatic]
         private static ProxyKind? _currentKind;
+        [ThreadStatic]
+        private static string[] _currentOAuthHeader;
 
         internal ProxyProvider Provider { get; set; }
         internal string TargetNode { get; set; }
@@ -125,6 +129,11 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy
         /// </summary>
         public static ProxyKind? CurrentKind => _currentKind;
 
+        /// <summary>
+        /// The OAUTH header values of the service call running on this thread, or null.
+        /// </summary>
+        public static string[] CurrentOAuthHeader => _currentOAuthHeader;
+
         protected override object Invoke(MethodInfo targetMethod, object[] args)
         {
             object service = Provider.FindService(TargetNode);
@@ -134,7 +143,9 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy
             }
 
             ProxyKind? previous = _currentKind;
+            string[] previousHeader = _currentOAuthHeader;
             _currentKind = Kind;
+            _currentOAuthHeader = BasicHttpAction.Find(TargetNode, Kind)?.Headers.GetValues("OAUTH");
             try
             {
                 return targetMethod.Invoke(service, args);
@@ -147,6 +158,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy
             finally
             {
                 _currentKind = previous;
+                _currentOAuthHeader = previousHeader;
             }
         }
     }
@@ -160,6 +172,8 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy.Actions
 
     public class BasicHttpAction : IClientAction
     {
+        private static readonly ConcurrentDictionary<(string, ProxyKind), BasicHttpAction> Actions = new ConcurrentDictionary<(string, ProxyKind), BasicHttpAction>();
+
         protected BasicHttpAction(string targetNode, ProxyKind kind)
         {
             TargetNode = targetNode;
@@ -169,33 +183,46 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy.Actions
         public string TargetNode { get; private set; }
         public ProxyKind Kind { get; private set; }
         public WebHeaderCollection Headers { get; } = new WebHeaderCollection();
+
+        internal static BasicHttpAction Find(string targetNode, ProxyKind kind)
+        {
+            return Actions.TryGetValue((targetNode ?? string.Empty, kind), out BasicHttpAction action) ? action : null;
+        }
+
+        /// <summary>
+        /// The one action of the kind for the node.
+        /// </summary>
+        protected static TAction Of<TAction>(string targetNode, ProxyKind kind, Func<string, TAction> create) where TAction : BasicHttpAction
+        {
+            return (TAction)Actions.GetOrAdd((targetNode ?? string.Empty, kind), _ => create(targetNode));
+        }
     }
 
     public class BasicHttpBufferAction : BasicHttpAction
     {
         private BasicHttpBufferAction(string targetNode) : base(targetNode, ProxyKind.Buffered) { }
 
-        public static BasicHttpBufferAction GetAction(string targetNode) => new BasicHttpBufferAction(targetNode);
+        public static BasicHttpBufferAction GetAction(string targetNode) => Of(targetNode, ProxyKind.Buffered, node => new BasicHttpBufferAction(node));
     }
 
     public class BasicHttpStreamAction : BasicHttpAction
     {
         private BasicHttpStreamAction(string targetNode) : base(targetNode, ProxyKind.Streamed) { }
 
-        public static BasicHttpStreamAction GetAction(string targetNode, bool secure) => new BasicHttpStreamAction(targetNode);
+        public static BasicHttpStreamAction GetAction(string targetNode, bool secure) => Of(targetNode, ProxyKind.Streamed, node => new BasicHttpStreamAction(node));
     }
 
     public class BasicHttpLongRunningBufferAction : BasicHttpAction
     {
         private BasicHttpLongRunningBufferAction(string targetNode) : base(targetNode, ProxyKind.LongRunningBuffered) { }
 
-        public static BasicHttpLongRunningBufferAction GetAction(string targetNode, bool secure) => new BasicHttpLongRunningBufferAction(targetNode);
+        public static BasicHttpLongRunningBufferAction GetAction(string targetNode, bool secure) => Of(targetNode, ProxyKind.LongRunningBuffered, node => new BasicHttpLongRunningBufferAction(node));
     }
 
     public class BasicHttpFastAction : BasicHttpAction
     {
         private BasicHttpFastAction(string targetNode) : base(targetNode, ProxyKind.Fast) { }
 
-        public static BasicHttpFastAction GetAction(string targetNode, bool secure) => new BasicHttpFastAction(targetNode);
+        public static BasicHttpFastAction GetAction(string targetNode, bool secure) => Of(targetNode, ProxyKind.Fast, node => new BasicHttpFastAction(node));
     }
 }

@@ -80,6 +80,7 @@ namespace CloudStandIn
 
         public bool IsServiceAlive()
         {
+            CheckOAuthHeader();
             return true;
         }
 
@@ -88,8 +89,21 @@ namespace CloudStandIn
         /// </summary>
         private CloudUser Authenticate(ServiceSessionToken sessionToken)
         {
+            CheckOAuthHeader();
             return UserByToken(sessionToken?.SSO_AccessToken)
                 ?? throw new FaultException<UnauthenticatedUserFault>(new UnauthenticatedUserFault(), "The user is not signed in.");
+        }
+
+        /// <summary>
+        /// Refuses a call that carries OAUTH header values naming no user's access token.
+        /// </summary>
+        private void CheckOAuthHeader()
+        {
+            string[] values = ServiceChannel<IModelService>.CurrentOAuthHeader;
+            if (values != null && values.Length > 0 && !values.Any(value => RestUser(value) != null))
+            {
+                throw new FaultException<UnauthenticatedUserFault>(new UnauthenticatedUserFault(), "The OAUTH header names no signed-in user.");
+            }
         }
 
         private CloudUser UserByToken(string accessToken)

@@ -70,6 +70,10 @@ namespace DataStorageClient.Tests
 
             ServiceModelSessionToken saved = TestHost.CreateSavedModel("Faults", ("Elements.dat", "slabs"));
             Assert.Throws<ServerDataException>(() => DataStorageDataClient.BeginSave(saved, new VersionNumber(-1, 7), false));
+            using (TestHost.Override(settings => settings.AccessToken = "unknown-access-token"))
+            {
+                Assert.Throws<ServerUnauthenticatedUserException>(() => DataStoragePermissionsClient.IsServiceAlive(saved, TestHost.Settings.ServerName));
+            }
         }
 
         [Fact]
