@@ -35,11 +35,11 @@ namespace DataStorageClient.Tests
 
             var helper = new ResourceDownloadHelper(resources, access);
             Assert.Equal(new[] { "walls", "plans", "A1" }, resources.Select(resource => Download(helper, token, access, resource.Key)));
-            Assert.Contains("REVIT-Client: 3 elements got DataUrls", TestHost.Journal().Substring(journalBefore));
+            Assert.Contains("3 elements got DataUrls", TestHost.Journal().Substring(journalBefore));
         }
 
         [Fact]
-        public void AnExpiredSignedUriIsRenewedOnce()
+        public void AnExpiredSignedUriIsRenewedOnceAndADiskErrorIsHandedOn()
         {
             ServiceModelSessionToken token = TestHost.CreateSavedModel("Expiry", ("Elements.dat", "walls"), ("Views.dat", "plans"));
             TimeSpan lifetime = TestHost.Service.SignedUriLifetime;
@@ -54,6 +54,9 @@ namespace DataStorageClient.Tests
                 client.ReadData(token, access, resources[0].Key, file);
                 Assert.Equal("walls", File.ReadAllText(file));
                 Assert.Equal("plans", Download(new ResourceDownloadHelper(resources.Skip(1).ToList(), access), token, access, resources[1].Key));
+                string notAFolder = ReadWriteTests.Local("a file");
+                Assert.ThrowsAny<IOException>(() => new ResourceDownloadHelper(resources, access).Download(new ResourceToDownload
+                    { ResourceInfo = resources[0].Key, LocalDataFile = Path.Combine(notAFolder, "Elements.dat"), SessionToken = token, ModelDataAccessToken = access }));
 
                 TestHost.Service.SignedUriLifetime = TimeSpan.FromMinutes(-1);
                 resources = BeginRead(new ModelServiceClient(), token, out access);

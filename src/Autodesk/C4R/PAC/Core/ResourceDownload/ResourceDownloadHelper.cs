@@ -75,10 +75,10 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
                     }
 
                     // A non-Forbidden HTTP error falls through to here and is rethrown unless its
-                    // inner cause is an IOException.
-                    if (ex.GetBaseException().InnerException is IOException)
+                    // base cause is an IOException.
+                    if (ex.GetBaseException() is IOException)
                     {
-                        ThrowLowDiskSpaceException(ex.GetBaseException().InnerException);
+                        ThrowLowDiskSpaceException(ex.GetBaseException());
                     }
                     else
                     {
