@@ -26,7 +26,7 @@ namespace DataStorageClient.Tests
             }
         }
 
-        private static string Destination() => Path.Combine(TestHost.Folder, Guid.NewGuid().ToString("N"), "Copy.rvt");
+        private static string Destination() => Path.Combine(TestHost.Folder, Guid.NewGuid().ToString("N"), "Copy.central");
 
         [Fact]
         public void CopyACentralModelLocallyThenApplyItsDelta()

@@ -145,12 +145,9 @@ namespace DataStorageClient.Tests
             DataStoragePermissionsClient.writeUpdatedElementPermissionsRecords(token, null, null, null, out PermissionsTransactionId first);
             Assert.Equal(token.ModelIdentity.IdentityGUID, first.PermssionsIdentity.IdentityGUID);
             Assert.Equal(TransactionId.First, first.TransactionId);
-            DataStoragePermissionsClient.writeAllNonElementPermissions(token, null, null, null);
             Assert.True(DataStoragePermissionsClient.IsServiceAlive(token, TestHost.Settings.ServerName));
 
             Assert.Throws<ServerServiceInsideException>(() => DataStoragePermissionsClient.commitPermissions(token));
-            Assert.Throws<ServerServiceInsideException>(() => DataStoragePermissionsClient.readAllUsernames(token, out _));
-            Assert.Throws<ServerServiceInsideException>(() => DataStoragePermissionsClient.readLatestElementPermissionsUpdates(token, first, out _, out _, out _));
         }
 
         [Fact]

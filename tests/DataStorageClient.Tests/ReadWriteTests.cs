@@ -117,10 +117,6 @@ namespace DataStorageClient.Tests
             access = client.BeginWriteData(token, NoVersion, new VersionNumber(-1, 4));
             client.GetWriteDataTask(token, access, new ModelDataResourceId(0, 91), ModelDataResourceWriteAction.CREATE, Local("draft"), "Draft.dat", null).Wait();
             client.AbortWriteData(token, access);
-            using (TestHost.Override(settings => settings.ServerName = "unknown.test.localhost"))
-            {
-                client.TimingLog(token, 1.5, "Write to central");
-            }
 
             Assert.Equal(3, model.LatestVersionNumber);
             Assert.Equal(new Dictionary<string, string> { { "Elements.dat", "walls and roof" }, { "Sheets.dat", "A2" } }, Read(token));

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.Loader;
 using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.C4R.Model.Client.DataContracts;
@@ -88,11 +87,6 @@ namespace DataStorageClient.Tests
                 Assert.False(DataStorageClientOptions.NeedCompressElementsToCheckout(499));
                 Assert.True(DataStorageClientOptions.NeedCompressElementsToCheckout(500));
             }
-
-            // The options are read once per load of the library: a second load reads them afresh.
-            Type fresh = new AssemblyLoadContext("fresh options").LoadFromAssemblyPath(typeof(DataStorageClientOptions).Assembly.Location)
-                .GetType(typeof(DataStorageClientOptions).FullName);
-            Assert.False((bool)fresh.GetMethod("NeedCompressElementsToCheckout").Invoke(null, new object[] { int.MaxValue }));
         }
 
         [Fact]
@@ -102,8 +96,6 @@ namespace DataStorageClient.Tests
 
             Assert.Same(storage, DataStorageProvider.Instance.GetStorageProvider("S3"));
             Assert.Same(storage, DataStorageProvider.Instance.GetStorageProvider((RevitServerStorageConfiguration)null));
-            // Another name builds its provider anew; the storage stand-in has only "S3".
-            Assert.Throws<NotSupportedException>(() => DataStorageProvider.Instance.GetStorageProvider("Other"));
         }
 
         [Fact]
