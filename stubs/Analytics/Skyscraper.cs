@@ -1,5 +1,6 @@
 // Stand-in for the host's usage analytics: facets are collected per request, and each logged
-// request becomes one journal line.
+// request becomes one journal line. Also the host's web services environment: federal when the
+// host settings' FederalEnvironment flag is set.
 using System.Collections.Generic;
 using System.Linq;
 using DataStorageServices;

@@ -1,6 +1,8 @@
 // Stand-in for the host's sign-in service. Sign-in is not rebuilt: the signed-in user, the access
 // token and the id token come from the host settings, and the headers and signed URLs are built
-// from them.
+// from them. Also the debug-mode switches (read endpoints from the configuration file, from the
+// settings) and the native exception helper that turns the host's native failure into the
+// managed exception the caller maps it to.
 using System;
 using System.Security.Cryptography;
 using System.Text;
