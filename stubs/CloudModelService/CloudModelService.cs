@@ -102,7 +102,7 @@ namespace CloudStandIn
             string[] values = ServiceChannel<IModelService>.CurrentOAuthHeader;
             if (values != null && values.Length > 0 && !values.Any(value => RestUser(value) != null))
             {
-                throw new FaultException<UnauthenticatedUserFault>(new UnauthenticatedUserFault(), "The OAUTH header names no signed-in user.");
+                throw Fault<UnauthenticatedUserFault>("The OAUTH header names no signed-in user.");
             }
         }
 

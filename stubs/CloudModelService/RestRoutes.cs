@@ -113,12 +113,16 @@ namespace CloudStandIn
             }
             if (result.StatusCode != HttpStatusCode.NotModified)
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(result));
-                response.ContentType = "application/json";
-                response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
+                WriteJson(response, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(result)));
             }
             response.Close();
+        }
+
+        private static void WriteJson(HttpListenerResponse response, byte[] bytes)
+        {
+            response.ContentType = "application/json";
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
         /// <summary>
@@ -129,10 +133,7 @@ namespace CloudStandIn
             string file = Settings.FullPath(Settings.ConfigurationFile);
             if (File.Exists(file))
             {
-                byte[] bytes = File.ReadAllBytes(file);
-                response.ContentType = "application/json";
-                response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
+                WriteJson(response, File.ReadAllBytes(file));
             }
             else
             {
