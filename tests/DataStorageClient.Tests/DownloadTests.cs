@@ -61,6 +61,15 @@ namespace DataStorageClient.Tests
                 TestHost.Service.SignedUriLifetime = TimeSpan.FromMinutes(-1);
                 resources = BeginRead(new ModelServiceClient(), token, out access);
                 Assert.Throws<ServerModelCorruptedException>(() => Download(new ResourceDownloadHelper(resources, access), token, access, resources[0].Key));
+
+                // A download measured at under a byte a millisecond leaves no resource in the next batch.
+                var cache = new SignedUriCache(access);
+                cache.AddItems(resources);
+                var views = new ResourceToDownload { ResourceInfo = resources[1].Key, SessionToken = token, ModelDataAccessToken = access };
+                Uri expired = cache.GetItem(views);
+                cache.SetItemProcessed(resources[0].Key, 1000);
+                cache.RefreshCache(views);
+                Assert.NotEqual(expired, cache.GetItem(views));
             }
             finally
             {

@@ -102,6 +102,9 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
             lock (_lock)
             {
                 // Runs under the lock so that two threads never request the same batch together.
+                // The URI of the given resource is dropped first, so that an expired one is not used
+                // again when the batch does not include that resource.
+                _cacheEntries.Single(i => i.ResourceInfo == resourceToDownload.ResourceInfo).Uri = null;
                 var resourcesAmount = CalculateAverageAmountOfResources();
                 // Take the first resources from _cacheEntries
                 var resourceBucket = _cacheEntries.Take(resourcesAmount).ToList();
