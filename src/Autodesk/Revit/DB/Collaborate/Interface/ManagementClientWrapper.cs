@@ -252,10 +252,12 @@ namespace Autodesk.Revit.DB.Collaborate.Interface
         {
             throwRandomException();
             Autodesk.RevitServer.Management.Client.IUserRequest request = CreateUserRequest();
-            // Action is set to Add before signing. Only the project id is placed on the request.
+            // Action is set to Add before signing. The project id and the user are placed on the
+            // request.
             request.Action = DataAction.Add;
 
             request.Project.Id = projectId;
+            request.User = AutoMapper.Mapper.Map<Autodesk.RevitServer.Management.Client.ObjectModel.User>(user);
             getAuthenticationInformation(request);
             return ManagementClientInterface.AddUserAsync(request);
         }
