@@ -70,8 +70,7 @@ namespace CloudSettingsClient
 
         /// <summary>
         /// Caches the result after the first call. If the instance lookup returns null, the flag
-        /// stays unset and the method reads Value on a null nullable, which throws; later calls
-        /// then retry the lookup.
+        /// stays unset and the session counts as not federal; later calls then retry the lookup.
         /// </summary>
         internal static bool IsFederalEnvironment()
         {
@@ -99,7 +98,7 @@ namespace CloudSettingsClient
                 DataStorageServices.JournalService.outputComment("IsFederalEnvironment failed due to " + ex.ToString());
             }
 
-            return isFedRampEnabled.Value;
+            return isFedRampEnabled.GetValueOrDefault();
         }
 
         /// <summary>
@@ -308,9 +307,7 @@ namespace CloudSettingsClient
         public static async Task<int> GetModelHistoryPageSizeAsync()
         {
             var config = await GetRevitConfigurationAsync().ConfigureAwait(false);
-            // config is not checked for null here, unlike the sibling getters. When no
-            // configuration is available, this call throws instead of returning a default.
-            return config.GetModelHistoryPageSize();
+            return config != null ? config.GetModelHistoryPageSize() : 0;
         }
 
         /// <summary>

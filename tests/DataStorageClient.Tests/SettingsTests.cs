@@ -40,8 +40,7 @@ namespace DataStorageClient.Tests
                 int before = TestHost.Journal().Length;
                 Assert.Null(await SettingsClientWrapper.GetServiceEndpointAsync("US", "model"));
                 Assert.Contains(" config from http://localhost:1/config.json.", TestHost.Journal().Substring(before));
-                var noConfiguration = Assert.Throws<AggregateException>(() => SettingsClientWrapper.GetModelHistoryPageSize());
-                Assert.IsType<NullReferenceException>(noConfiguration.InnerException);
+                Assert.Equal(0, SettingsClientWrapper.GetModelHistoryPageSize());
                 Assert.False(SettingsClientWrapper.GetIsInsightEnabled());
 
                 TestHost.Settings.Endpoints["ServiceConfig"] = serviceConfig;
