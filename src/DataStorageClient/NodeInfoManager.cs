@@ -149,8 +149,6 @@ namespace DataStorageClient
             }
 
             NodeInfo result = FindNodeInfo(modelIdentity, hostNodeFromSessionToken);
-            // Dictionary.Add throws on a duplicate key, so two threads missing the same model at
-            // once can make the second add fail.
             AddNodeInfo(modelIdentity, result);
             return result;
         }
@@ -185,7 +183,7 @@ namespace DataStorageClient
             try
             {
                 nodeInfoStateLock.EnterWriteLock();
-                nodeInfoCache.Add(modelIdentity, nodeInfo);
+                nodeInfoCache[modelIdentity] = nodeInfo;
             }
             finally
             {
