@@ -46,20 +46,23 @@ namespace RSCloudClient
 
         public IDataStorage GetStorageProvider(string providerName)
         {
-            // Reuses the provider only when the name matches; switching names builds a new service
-            // collection and replaces the shared one.
-            if (_dataStorage != null && CurrentProviderName.Equals(providerName))
+            lock (_lockObject)
             {
+                // Reuses the provider only when the name matches; switching names builds a new service
+                // collection and replaces the shared one.
+                if (_dataStorage != null && CurrentProviderName.Equals(providerName))
+                {
+                    return _dataStorage;
+                }
+
+                var serviceCollection = new ServiceCollection();
+                serviceCollection.AddRevitServerStorage(Logger, providerName, S3HashingAlgorithm.XXHash);
+
+                var serviceProvider = serviceCollection.BuildServiceProvider();
+                _dataStorage = serviceProvider.GetRequiredService<IDataStorage>();
+
                 return _dataStorage;
             }
-
-            var serviceCollection = new ServiceCollection();
-            serviceCollection.AddRevitServerStorage(Logger, providerName, S3HashingAlgorithm.XXHash);
-
-            var serviceProvider = serviceCollection.BuildServiceProvider();
-            _dataStorage = serviceProvider.GetRequiredService<IDataStorage>();
-
-            return _dataStorage;
         }
 
         public IDataStorage GetStorageProvider(RevitServerStorageConfiguration storageConfiguration)
