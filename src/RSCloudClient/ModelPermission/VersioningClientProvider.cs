@@ -39,7 +39,7 @@ namespace RSCloudClient.ModelPermission
         protected override void AddClient(ServiceCollection sc, RestClientOptions restOptions)
         {
             // Keeps any modifiers already on the options and appends to that list.
-            var pipelineModifiers = restOptions.PipelineModifiers ?? new List<Action<IRestClientPipeline, IServiceProvider>>();
+            var pipelineModifiers = restOptions.PipelineModifiers ??= new List<Action<IRestClientPipeline, IServiceProvider>>();
             pipelineModifiers.Add((IRestClientPipeline pipe, IServiceProvider provider) =>
             {
                 ((IRestRequestClientPipeline)pipe).Options.YieldPerHandler = false;
