@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using RSCloudClient.Logging;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace RSCloudClient.ModelPermission
@@ -13,15 +14,14 @@ namespace RSCloudClient.ModelPermission
     /// </summary>
     public abstract class RcwClientProviderBase<T>
     {
-        private readonly Dictionary<string, T> _clients = new Dictionary<string, T>();
+        private readonly ConcurrentDictionary<string, T> _clients = new ConcurrentDictionary<string, T>();
         
         public ILogger Logger { get; private set; } = new JournalLogger();
 
         public T GetClient(string region)
         {
-            // The unlocked read relies on the dictionary not being modified concurrently. Only
-            // creation is under the lock, and the inner check prevents a second client for the
-            // same region.
+            // The unlocked read is safe on the concurrent dictionary. Only creation is under the
+            // lock, and the inner check prevents a second client for the same region.
             if (!_clients.ContainsKey(region))
             {
                 lock (_lockObject)
