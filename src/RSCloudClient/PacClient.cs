@@ -134,20 +134,27 @@ namespace RSCloudClient
                     pacService = cf.CreateChannel();
                     if (pacService != null)
                     {
-                        returnStream = pacService.GetStream(project.ToString(),
-                        model.ToString(), stream);
+                        // The channel is closed below, so the streamed response is read whole into
+                        // a temporary file, deleted when the caller disposes the returned stream.
+                        using (Stream response = pacService.GetStream(project.ToString(),
+                        model.ToString(), stream))
+                        {
+                            returnStream = new FileStream(Path.GetTempFileName(), FileMode.Open, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
+                            response.CopyTo(returnStream);
+                            returnStream.Position = 0;
+                        }
                     }
 
                 }
                 catch (System.Exception)
                 {
+                    returnStream?.Dispose();
+                    returnStream = null;
                 }
                 finally
                 {
                     try
                     {
-                        // Closing the channel while the caller still reads a streamed response can
-                        // cut that response short.
                         if (pacService != null) ((IChannel)pacService).Close();
                     }
                     catch (System.Exception)
