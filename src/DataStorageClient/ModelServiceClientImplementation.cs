@@ -81,10 +81,12 @@ namespace DataStorageClient
 
             DataStorageClientUtils.LogMessage("Starting GetDataURI of " + resourceInfoToRead.ToString());
 
-            IClientProxy<IModelService> proxy = GetFastProxy(serviceModelSessionToken);
-            IModelService readProxy = proxy.Proxy;
+            using (IClientProxy<IModelService> proxy = GetFastProxy(serviceModelSessionToken))
+            {
+                IModelService readProxy = proxy.Proxy;
 
-            uri = readProxy.GetDataURI(serviceModelSessionToken, dataAccessToken, resourceInfoToRead);
+                uri = readProxy.GetDataURI(serviceModelSessionToken, dataAccessToken, resourceInfoToRead);
+            }
 
             DataStorageClientUtils.LogMessage("Ended GetDataURI of " + resourceInfoToRead.ToString());
 
