@@ -181,10 +181,9 @@ namespace DataStorageClient
             {
                 foreach (KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata> currentRes in versionRes.Value)
                 {
-                    // Dictionary.Add throws ArgumentException if the same resource info is seen
-                    // again. That includes a resource recorded by an earlier BeginReadData call on
-                    // this instance, because the map is never cleared.
-                    resourceInfoEpisodeGuidMap.Add(currentRes.Key, versionRes.Key.HistoryCheckInfo.LatestEpisodeGuid);
+                    // A resource seen again, also by an earlier BeginReadData call on this instance,
+                    // keeps the episode of its latest listing.
+                    resourceInfoEpisodeGuidMap[currentRes.Key] = versionRes.Key.HistoryCheckInfo.LatestEpisodeGuid;
                 }
             }
 

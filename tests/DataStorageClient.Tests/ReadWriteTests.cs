@@ -68,6 +68,11 @@ namespace DataStorageClient.Tests
             ServiceModelSessionToken token = TestHost.CreateSavedModel("Reading", ("Elements.dat", "walls"), ("Views.dat", "plans"));
 
             Assert.Equal(new Dictionary<string, string> { { "Elements.dat", "walls" }, { "Views.dat", "plans" } }, Read(token));
+            var client = new ModelServiceClient();
+            client.BeginReadData(token, NoVersion, out ModelDataAccessToken access, out _, ReadDataOption.ReadAllModelData);
+            client.EndReadData(token, access, Guid.Empty);
+            Assert.Equal(2, client.BeginReadData(token, NoVersion, out access, out _, ReadDataOption.ReadAllModelData).Count);
+            client.EndReadData(token, access, Guid.Empty);
             using (TestHost.Override(settings => settings.DisableDirectStorageAccess = true))
             {
                 Assert.Equal("plans", Read(token)["Views.dat"]);
