@@ -57,11 +57,11 @@ namespace DataStorageClient
                 serviceModelSessionToken = (ServiceModelSessionToken)sessionToken;
             }
 
-            // A skipped command is rethrown as it is, before any helper can translate it. "throw
-            // e" resets the stack trace to this point.
+            // A skipped command is rethrown as it is, with its stack trace, before any helper can
+            // translate it.
             if (e is ServerCommandSkippedException)
             {
-                throw e;
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
             }
 
             if (DataStorageExceptionHandlerUtility.HandleServiceCommunicationException(e))
@@ -330,8 +330,8 @@ namespace DataStorageClient
             // The id is an int, so concatenating it into the WQL text cannot inject other query
             // syntax.
             string query = "Select * From Win32_Process Where ProcessID = " + processId;
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-            ManagementObjectCollection processList = searcher.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+            using ManagementObjectCollection processList = searcher.Get();
 
             foreach (ManagementObject obj in processList)
             {

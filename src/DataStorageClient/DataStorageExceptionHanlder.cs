@@ -37,7 +37,7 @@ namespace DataStorageClient
             // Skipped commands are always rethrown to the caller and never handled here.
             if (e is DataStorageClient.Exceptions.ServerCommandSkippedException)
             {
-                throw e;
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
             }
 
             if (DataStorageExceptionHandlerUtility.HandleServiceCommunicationException(e)) return;

@@ -63,7 +63,7 @@ namespace DataStorageClient
             // A skipped server command is rethrown before any handler sees it, so callers get that
             // exception itself rather than a status or default value.
             if (e is ServerCommandSkippedException)
-                throw e;
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
 
             // The handlers are tried in this order and the first that reports the exception as
             // handled ends processing; the method then returns normally and the caller's default

@@ -193,7 +193,7 @@ namespace DataStorageClient
 
             if (isRSAcceleratorSet)
             {
-                if (newRSAccelerator != RSCloudClient.Properties.Resources.STR_NONE)
+                if (newRSAccelerator != RSCloudClient.Properties.Resources.STR_NONE && !newRSAccelerator.Equals("None", StringComparison.InvariantCultureIgnoreCase))
                 {
                     sCurrentRevitServerAccelerator = newRSAccelerator;
                 }

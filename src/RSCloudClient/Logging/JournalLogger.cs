@@ -28,9 +28,8 @@ namespace RSCloudClient.Logging
                 }
             }
 
-            // Uses local time on a 12-hour clock with no AM/PM marker, so morning and evening
-            // entries look the same.
-            string time = DateTime.Now.ToString("dd-MMM-yyy hh:mm:ss:fff");
+            // Uses local time on a 24-hour clock.
+            string time = DateTime.Now.ToString("dd-MMM-yyy HH:mm:ss:fff");
             DataStorageClientUtils.LogMessage(time + "; " + logMsg);
         }
 
