@@ -85,10 +85,10 @@ namespace CloudSettingsClient
             try
             {
                 // Detect the federal environment base on available string.
-                var AdWebServices = Autodesk.Revit.AdWebServicesBase.GetInstance();
-                if (AdWebServices != null)
+                var adWebServices = Autodesk.Revit.AdWebServicesBase.GetInstance();
+                if (adWebServices != null)
                 {
-                    isFedRampEnabled = (AdWebServices.Environment == Autodesk.Revit.AdWebServicesEnvironment.Fedramp);
+                    isFedRampEnabled = (adWebServices.Environment == Autodesk.Revit.AdWebServicesEnvironment.Fedramp);
                 }
             }
             catch (Exception ex)

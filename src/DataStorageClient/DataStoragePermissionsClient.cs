@@ -106,10 +106,10 @@ namespace DataStorageClient
             lockTally = 0;
             try
             {
-                Retry.delLockStatusSTUV<ServiceModelSessionToken, bool, ModelVersion, uint> newfoo = new Retry.delLockStatusSTUV<ServiceModelSessionToken, bool, ModelVersion, uint>(DataStoragePermissionsClientImplementation.lockPermissions);
+                Retry.delLockStatusSTUV<ServiceModelSessionToken, bool, ModelVersion, uint> del = new Retry.delLockStatusSTUV<ServiceModelSessionToken, bool, ModelVersion, uint>(DataStoragePermissionsClientImplementation.lockPermissions);
                 // The retry wrapper passes lockTally through as an out parameter, so its value
                 // comes from the last attempt.
-                status = Retry.RetLockStatusFourDiffParamIIIO<ServiceModelSessionToken, bool, ModelVersion, uint>(newfoo, sessionToken, bReadOnly, localModelVersion, out lockTally);
+                status = Retry.RetLockStatusFourDiffParamIIIO<ServiceModelSessionToken, bool, ModelVersion, uint>(del, sessionToken, bReadOnly, localModelVersion, out lockTally);
 
             }
             catch (Exception e)
@@ -152,8 +152,8 @@ namespace DataStorageClient
             bool bSucceed = false;
             try
             {
-                Retry.delBoolSTio<ServiceModelSessionToken, UserTable> newfoo = new Retry.delBoolSTio<ServiceModelSessionToken, UserTable>(DataStoragePermissionsClientImplementation.readAllUsernames);
-                bSucceed = Retry.RetBoolTwoDiffParamIO<ServiceModelSessionToken, UserTable>(newfoo, sessionToken, out userTable);
+                Retry.delBoolSTio<ServiceModelSessionToken, UserTable> del = new Retry.delBoolSTio<ServiceModelSessionToken, UserTable>(DataStoragePermissionsClientImplementation.readAllUsernames);
+                bSucceed = Retry.RetBoolTwoDiffParamIO<ServiceModelSessionToken, UserTable>(del, sessionToken, out userTable);
             }
 
             catch (Exception e)
@@ -177,8 +177,8 @@ namespace DataStorageClient
             bool bSucceed = false;
             try
             {
-                Retry.delBoolSTUioo<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId> newfoo = new Retry.delBoolSTUioo<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.readAllElementPermissionRecords);
-                bSucceed = Retry.RetBoolThreeDiffParamIOO<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(newfoo, sessionToken, out elementCheckoutRecords, out latestTransId);
+                Retry.delBoolSTUioo<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId> del = new Retry.delBoolSTUioo<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.readAllElementPermissionRecords);
+                bSucceed = Retry.RetBoolThreeDiffParamIOO<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(del, sessionToken, out elementCheckoutRecords, out latestTransId);
             }
 
             catch (Exception e)
@@ -201,8 +201,8 @@ namespace DataStorageClient
             bool bSucceed = false;
             try
             {
-                Retry.delBoolSTUiio<ServiceModelSessionToken, string, PermissionsTransactionId> newfoo = new Retry.delBoolSTUiio<ServiceModelSessionToken, string, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.readAllElementPermissionRecordsIntoTempFileOnServer);
-                bSucceed = Retry.RetBoolThreeDiffParamIIO<ServiceModelSessionToken, string, PermissionsTransactionId>(newfoo, sessionToken, strFileName, out latestTransId);
+                Retry.delBoolSTUiio<ServiceModelSessionToken, string, PermissionsTransactionId> del = new Retry.delBoolSTUiio<ServiceModelSessionToken, string, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.readAllElementPermissionRecordsIntoTempFileOnServer);
+                bSucceed = Retry.RetBoolThreeDiffParamIIO<ServiceModelSessionToken, string, PermissionsTransactionId>(del, sessionToken, strFileName, out latestTransId);
             }
 
             catch (Exception e)
@@ -219,8 +219,8 @@ namespace DataStorageClient
             bool bSucceed = false;
             try
             {
-                Retry.delBoolSTio<ServiceModelSessionToken, List<PermissionRecord>> newfoo = new Retry.delBoolSTio<ServiceModelSessionToken, List<PermissionRecord>>(DataStoragePermissionsClientImplementation.readAllWorksetCheckoutRecords);
-                bSucceed = Retry.RetBoolTwoDiffParamIO<ServiceModelSessionToken, List<PermissionRecord>>(newfoo, sessionToken, out worksetCheckoutRecords);
+                Retry.delBoolSTio<ServiceModelSessionToken, List<PermissionRecord>> del = new Retry.delBoolSTio<ServiceModelSessionToken, List<PermissionRecord>>(DataStoragePermissionsClientImplementation.readAllWorksetCheckoutRecords);
+                bSucceed = Retry.RetBoolTwoDiffParamIO<ServiceModelSessionToken, List<PermissionRecord>>(del, sessionToken, out worksetCheckoutRecords);
             }
 
             catch (Exception e)
@@ -237,8 +237,8 @@ namespace DataStorageClient
             bool bSucceed = false;
             try
             {
-                Retry.delBoolSTio<ServiceModelSessionToken, RequestsPack> newfoo = new Retry.delBoolSTio<ServiceModelSessionToken, RequestsPack>(DataStoragePermissionsClientImplementation.readAllEditingRequestRecords);
-                bSucceed = Retry.RetBoolTwoDiffParamIO<ServiceModelSessionToken, RequestsPack>(newfoo, sessionToken, out requestsPack);
+                Retry.delBoolSTio<ServiceModelSessionToken, RequestsPack> del = new Retry.delBoolSTio<ServiceModelSessionToken, RequestsPack>(DataStoragePermissionsClientImplementation.readAllEditingRequestRecords);
+                bSucceed = Retry.RetBoolTwoDiffParamIO<ServiceModelSessionToken, RequestsPack>(del, sessionToken, out requestsPack);
             }
 
             catch (Exception e)
@@ -259,8 +259,8 @@ namespace DataStorageClient
             newTransId = null;
             try
             {
-                Retry.delVoidSTUiio<ServiceModelSessionToken, string, PermissionsTransactionId> newfoo = new Retry.delVoidSTUiio<ServiceModelSessionToken, string, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.writeElementPermissionRecordsFromTempFileOnServer);
-                Retry.RetVoidThreeDiffParamIIO<ServiceModelSessionToken, string, PermissionsTransactionId>(newfoo,
+                Retry.delVoidSTUiio<ServiceModelSessionToken, string, PermissionsTransactionId> del = new Retry.delVoidSTUiio<ServiceModelSessionToken, string, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.writeElementPermissionRecordsFromTempFileOnServer);
+                Retry.RetVoidThreeDiffParamIIO<ServiceModelSessionToken, string, PermissionsTransactionId>(del,
                     sessionToken, strFileName, out newTransId);
             }
             catch (Exception e)
@@ -280,8 +280,8 @@ namespace DataStorageClient
             newTransId = null;            
             try
             {
-                Retry.delVoidSTUiio<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId> newfoo = new Retry.delVoidSTUiio<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.writeElementPermissionRecords);
-                Retry.RetVoidThreeDiffParamIIO<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(newfoo, 
+                Retry.delVoidSTUiio<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId> del = new Retry.delVoidSTUiio<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.writeElementPermissionRecords);
+                Retry.RetVoidThreeDiffParamIIO<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(del, 
                     sessionToken, elementPermRecords, out newTransId);
             }
             catch (Exception e)
@@ -353,8 +353,8 @@ namespace DataStorageClient
                     // A missing or invalid local transaction id throws QuotaExceededException on
                     // purpose, so the catch below goes straight to the streamed read without
                     // attempting the buffered one.
-                    Retry.delBoolSTUUViiooo<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId> newfoo = new Retry.delBoolSTUUViiooo<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.readLatestElementPermissionsUpdatesBuffered);
-                    bSucceed = Retry.RetBoolFiveDiffParamIIOOO<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId>(newfoo, sessionToken, localTransId, out updatedElements, out deletedElements, out latestTransId);
+                    Retry.delBoolSTUUViiooo<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId> del = new Retry.delBoolSTUUViiooo<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.readLatestElementPermissionsUpdatesBuffered);
+                    bSucceed = Retry.RetBoolFiveDiffParamIIOOO<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId>(del, sessionToken, localTransId, out updatedElements, out deletedElements, out latestTransId);
                 }
                 catch (QuotaExceededException qeEx)
                 {
@@ -362,8 +362,8 @@ namespace DataStorageClient
                     // Only QuotaExceededException switches to streaming; any other failure from
                     // the buffered call skips this block and goes to handleException with all
                     // outputs reset to null.
-                    Retry.delBoolSTUUViiooo<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId> newfoo = new Retry.delBoolSTUUViiooo<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.readLatestElementPermissionsUpdatesStreamed);
-                    bSucceed = Retry.RetBoolFiveDiffParamIIOOO<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId>(newfoo, sessionToken, localTransId, out updatedElements, out deletedElements, out latestTransId);
+                    Retry.delBoolSTUUViiooo<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId> del = new Retry.delBoolSTUUViiooo<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.readLatestElementPermissionsUpdatesStreamed);
+                    bSucceed = Retry.RetBoolFiveDiffParamIIOOO<ServiceModelSessionToken, PermissionsTransactionId, List<PermissionRecord>, PermissionsTransactionId>(del, sessionToken, localTransId, out updatedElements, out deletedElements, out latestTransId);
                 }
             }
             catch (Exception e)
@@ -390,10 +390,10 @@ namespace DataStorageClient
             newTransId = null;
             try
             {
-                Retry.delVoidSTTTUiiiio<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId> newfoo = new Retry.delVoidSTTTUiiiio<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.writeUpdatedElementPermissionsRecords);
+                Retry.delVoidSTTTUiiiio<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId> del = new Retry.delVoidSTTTUiiiio<ServiceModelSessionToken, List<PermissionRecord>, PermissionsTransactionId>(DataStoragePermissionsClientImplementation.writeUpdatedElementPermissionsRecords);
                 Retry.RetVoidFiveDiffParamIIIIO<ServiceModelSessionToken, List<PermissionRecord>, 
                     PermissionsTransactionId>(
-                        newfoo, sessionToken, addedPermissionRecList, updatedPermissionRecList, erasedPermissionRecList, out newTransId);
+                        del, sessionToken, addedPermissionRecList, updatedPermissionRecList, erasedPermissionRecList, out newTransId);
             }
             catch (Exception e)
             {
@@ -442,14 +442,14 @@ namespace DataStorageClient
             {
                 try
                 {
-                    Retry.delBoolSTUViooo<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack> newfoo = new Retry.delBoolSTUViooo<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack>(DataStoragePermissionsClientImplementation.readAllNonElementPermissionsBuffered);
-                    bSucceed = Retry.RetBoolFourDiffParamIOOO<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack>(newfoo, sessionToken, out userTable, out worksetCheckoutRecords, out requestsPack);
+                    Retry.delBoolSTUViooo<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack> del = new Retry.delBoolSTUViooo<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack>(DataStoragePermissionsClientImplementation.readAllNonElementPermissionsBuffered);
+                    bSucceed = Retry.RetBoolFourDiffParamIOOO<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack>(del, sessionToken, out userTable, out worksetCheckoutRecords, out requestsPack);
                 }
                 catch (QuotaExceededException)
                 {
                     DataStorageClientUtils.LogMessage("Using streamed proxy instead of buffered");
-                    Retry.delBoolSTUViooo<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack> newfoo = new Retry.delBoolSTUViooo<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack>(DataStoragePermissionsClientImplementation.readAllNonElementPermissionsStreamed);
-                    bSucceed = Retry.RetBoolFourDiffParamIOOO<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack>(newfoo, sessionToken, out userTable, out worksetCheckoutRecords, out requestsPack);
+                    Retry.delBoolSTUViooo<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack> del = new Retry.delBoolSTUViooo<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack>(DataStoragePermissionsClientImplementation.readAllNonElementPermissionsStreamed);
+                    bSucceed = Retry.RetBoolFourDiffParamIOOO<ServiceModelSessionToken, UserTable, List<PermissionRecord>, RequestsPack>(del, sessionToken, out userTable, out worksetCheckoutRecords, out requestsPack);
                 }
             }
             catch (Exception e)

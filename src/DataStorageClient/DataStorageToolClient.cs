@@ -455,10 +455,10 @@ namespace DataStorageClient
             {
                 // Cached permissions live in a folder named after the cached file without its
                 // extension, next to it.
-                var viewsFolder = Path.Combine(Path.GetDirectoryName(cachedCentralRvtPath), Path.GetFileNameWithoutExtension(cachedCentralRvtPath));
-                if (Directory.Exists(viewsFolder))
+                var cachedPermissionsFolder = Path.Combine(Path.GetDirectoryName(cachedCentralRvtPath), Path.GetFileNameWithoutExtension(cachedCentralRvtPath));
+                if (Directory.Exists(cachedPermissionsFolder))
                 {
-                    Directory.Delete(viewsFolder, true);
+                    Directory.Delete(cachedPermissionsFolder, true);
                 }
             }
             catch (Exception e)

@@ -150,11 +150,11 @@ namespace DataStorageClient
                 return new Tuple<ModelDataResourceMap, ModelDataAccessToken, bool>(modelDataResMap, dataAccessTokenTmp, bPossibleConflictsExistTmp);
             };
 
-            Tuple<ModelDataResourceMap, ModelDataAccessToken, bool> resMapbAccealert;
+            Tuple<ModelDataResourceMap, ModelDataAccessToken, bool> readResult;
 
             try
             {
-                resMapbAccealert = callServiceWithExceptionRetry(false);
+                readResult = callServiceWithExceptionRetry(false);
             }
             catch(ServerCommunicationException exception)
             {
@@ -165,7 +165,7 @@ namespace DataStorageClient
                 {
                     // Even with buffer mode we got QuotaExceededException, we reset nettcp binding to be streamed
                     // mode and try again one last time
-                    resMapbAccealert = callServiceWithExceptionRetry(true);
+                    readResult = callServiceWithExceptionRetry(true);
                 }
                 else
                 {
@@ -173,11 +173,11 @@ namespace DataStorageClient
                 }
             }
 
-            ModelDataResourceMap modelDataResMap1 = resMapbAccealert.Item1;
-            dataAccessToken = resMapbAccealert.Item2; bPossibleConflictsExist = resMapbAccealert.Item3;
+            ModelDataResourceMap resourceMap = readResult.Item1;
+            dataAccessToken = readResult.Item2; bPossibleConflictsExist = readResult.Item3;
 
             // Construct <ModelDataResourceInfo, EpisodeGuid> map.
-            foreach (KeyValuePair<ModelVersion, ICollection<KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata>>> versionRes in modelDataResMap1)
+            foreach (KeyValuePair<ModelVersion, ICollection<KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata>>> versionRes in resourceMap)
             {
                 foreach (KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata> currentRes in versionRes.Value)
                 {
@@ -191,10 +191,10 @@ namespace DataStorageClient
             // skipped and mModelDataResInPACCacheMap keeps whatever value it had before.
             if (null != dataAccessToken && ModelDataAccessToken.ModelDataAccessNoUpdateToken.AccessGuid != dataAccessToken.AccessGuid)
             {
-                checkModelDataResourcesInPACCache(modelDataResMap1, serviceModelSessionToken.ProjectGUID, serviceModelSessionToken.ModelIdentity.IdentityGUID.GUID);
+                checkModelDataResourcesInPACCache(resourceMap, serviceModelSessionToken.ProjectGUID, serviceModelSessionToken.ModelIdentity.IdentityGUID.GUID);
             }
 
-            List<KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata>> resPairList = new List<KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata>>(modelDataResMap1.convertToModelDataResourceList());
+            List<KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata>> resPairList = new List<KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata>>(resourceMap.convertToModelDataResourceList());
             return resPairList;
         }
 
@@ -763,17 +763,17 @@ namespace DataStorageClient
         public PermissionsRelinquishUpdateData RelinquishPermissions(ServiceModelSessionToken serviceModelSessionToken,
                     ModelVersion localModelVersion, PermissionsTransactionId basePermTransactionId, RelinquishPermissionsOperationData relinquishPermissionsData)
         {
-            PermissionsRelinquishUpdateData autoRenewUpdateData = null;
+            PermissionsRelinquishUpdateData retData = null;
             using (PatientOperationRetry sOperationRetry = new PatientOperationRetry(this.mRetry,
                     new ModelAccessContentionRetryAlgo(serviceModelSessionToken, "RelinquishPermissions", mCentralLockedCallBackWrapper)))
             {
-                autoRenewUpdateData =
+                retData =
                     this.mRetry.FuncWith4Params<PermissionsRelinquishUpdateData, ServiceModelSessionToken,
                     ModelVersion, PermissionsTransactionId, RelinquishPermissionsOperationData>(ModelServiceClientImplementation.RelinquishPermissions,
                     serviceModelSessionToken, localModelVersion, basePermTransactionId, relinquishPermissionsData);
             }
 
-            return autoRenewUpdateData;
+            return retData;
         }
 
         public PermissionsWorksetsUpdateData CheckoutAndRelinquishWorksets(ServiceModelSessionToken serviceModelSessionToken,

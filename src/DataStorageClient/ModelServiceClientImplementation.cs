@@ -366,9 +366,9 @@ namespace DataStorageClient
                 // MemoryStream that is still sent as the request body.
                 using (var targetStream = new BinaryWriter(stream, System.Text.Encoding.Unicode, true))
                 {
-                    foreach (KingElementSnapshot eray in toCheckoutElements)
+                    foreach (KingElementSnapshot elementSnapshot in toCheckoutElements)
                     {
-                        eray.serialize(targetStream);
+                        elementSnapshot.serialize(targetStream);
                     }
                     targetStream.Close();
                 }
@@ -411,8 +411,8 @@ namespace DataStorageClient
         public static RevitServerStorageConfiguration GetRevitServerStorageConfiguration(ServiceModelSessionToken sessionToken)
         {
             IClientProxy<IModelService> proxy = GetBufferedProxy(sessionToken);
-            IModelService writeProxy = proxy.Proxy;
-            return writeProxy.GetRevitServerStorageConfiguration(sessionToken);
+            IModelService storageConfigProxy = proxy.Proxy;
+            return storageConfigProxy.GetRevitServerStorageConfiguration(sessionToken);
         }
 
         /// <summary>

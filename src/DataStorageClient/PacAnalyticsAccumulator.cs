@@ -29,8 +29,8 @@ namespace DataStorageClient
         {
             // The duration is added to one shared total, whatever the result. For example, a 40 ms
             // hit followed by a 60 ms miss gives 100 ms with 1 hit and 1 miss.
-            long x = _rawData[SkyscraperFacetConstants.TotalPacCacheMilliseconds];
-            _rawData[SkyscraperFacetConstants.TotalPacCacheMilliseconds] = x + duration;
+            long totalMilliseconds = _rawData[SkyscraperFacetConstants.TotalPacCacheMilliseconds];
+            _rawData[SkyscraperFacetConstants.TotalPacCacheMilliseconds] = totalMilliseconds + duration;
             var constant = GetCountConstant(result);
             long count = _rawData[constant];
             _rawData[constant] = count + 1;

@@ -83,9 +83,9 @@ namespace DataStorageClient.Exceptions
                         System.Object[] faultToExceptionMapAttributes = type.GetCustomAttributes(typeof(FaultToExceptionMapAttribute), false);
                         if (faultToExceptionMapAttributes != null)
                         {
-                            foreach (System.Attribute attrs in faultToExceptionMapAttributes)
+                            foreach (System.Attribute attr in faultToExceptionMapAttributes)
                             {
-                                sMap.Add((attrs as FaultToExceptionMapAttribute).FaultType, type);
+                                sMap.Add((attr as FaultToExceptionMapAttribute).FaultType, type);
                             }
                         }
                     }
@@ -282,9 +282,9 @@ namespace DataStorageClient.Exceptions
                         System.Object[] faultToExceptionMapAttributes = type.GetCustomAttributes(typeof(FaultToExceptionMapAttribute), false);
                         if (faultToExceptionMapAttributes != null)
                         {
-                            foreach (System.Attribute attrs in faultToExceptionMapAttributes)
+                            foreach (System.Attribute attr in faultToExceptionMapAttributes)
                             {
-                                sMap.Add((attrs as FaultToExceptionMapAttribute).FaultType, type);
+                                sMap.Add((attr as FaultToExceptionMapAttribute).FaultType, type);
                             }
                         }
                     }

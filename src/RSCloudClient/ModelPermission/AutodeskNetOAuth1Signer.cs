@@ -18,14 +18,14 @@ namespace RSCloudClient.ModelPermission
           CancellationToken cancellationToken)
         {
             HttpRequestMessage httpRequest = context.RequestContext.HttpRequest;
-            int method;
+            int actionCode;
             // Only the five methods in _actionMap have a native action code; any other method
             // fails here before the header is requested.
-            if (!this._actionMap.TryGetValue(httpRequest.Method, out method))
+            if (!this._actionMap.TryGetValue(httpRequest.Method, out actionCode))
                 throw new ArgumentException(
                   "Unsupported HttpMethod, ManageSSO can only handle GET POST HEAD PUT or DELETE");
             string requestUrl = httpRequest.RequestUri.ToString();
-            string oauthHeader = ManageSSO.getOAuthHeader(requestUrl, method);
+            string oauthHeader = ManageSSO.getOAuthHeader(requestUrl, actionCode);
             // An empty header means there is no usable sign-on session, so the user is asked to
             // sign in and the header is fetched once more; a second empty result is not retried.
             if (oauthHeader.Length <= 0)
@@ -40,7 +40,7 @@ namespace RSCloudClient.ModelPermission
                     string Username = string.Empty;
                     string Password = string.Empty;
                     ManageSSO.logIntoA360(ref Username, ref Password, exceptionHelper);
-                    oauthHeader = ManageSSO.getOAuthHeader(requestUrl, method);
+                    oauthHeader = ManageSSO.getOAuthHeader(requestUrl, actionCode);
                 }
             }
             // Parse throws FormatException if the header string is not a valid authentication

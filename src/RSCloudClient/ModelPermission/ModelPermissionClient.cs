@@ -201,11 +201,11 @@ namespace RSCloudClient.ModelPermission
             }
 
             // HTTP 304 -> return no changes.
-            GetAllPermissionsResponse idleResponseForMergingLevel = getAllPermissionsHelper.AggregatedPageResponse;
+            GetAllPermissionsResponse aggregatedResponse = getAllPermissionsHelper.AggregatedPageResponse;
 
             // On 304 the caller keeps its base snapshot version and ETag; the returned object
             // carries no element, workset or user collections.
-            if (idleResponseForMergingLevel.StatusCode == HttpStatusCode.NotModified)
+            if (aggregatedResponse.StatusCode == HttpStatusCode.NotModified)
             {
                 return new ExtPermissionUpdates
                 {
@@ -215,7 +215,7 @@ namespace RSCloudClient.ModelPermission
             }
             // Checked only after the 304 case, since 304 is not a success code but still means
             // valid "no changes".
-            idleResponseForMergingLevel.EnsureSuccess();
+            aggregatedResponse.EnsureSuccess();
 
             var permissionUpdates = new ExtPermissionUpdates
             {
@@ -226,7 +226,7 @@ namespace RSCloudClient.ModelPermission
             };
             // Snapshot maps go in before ownership, so ownership fills in the entries that the
             // snapshots created.
-            CombineAllPermissionUpdateItems(permissionUpdates, idleResponseForMergingLevel, updatedElementsMap.Values.AsEnumerable(),
+            CombineAllPermissionUpdateItems(permissionUpdates, aggregatedResponse, updatedElementsMap.Values.AsEnumerable(),
                 deletedElementsMap.Values.AsEnumerable(), updatedWorksetsMap.Values.AsEnumerable(), deletedWorksetsMap.Values.AsEnumerable());
 
             return permissionUpdates;
@@ -300,13 +300,13 @@ namespace RSCloudClient.ModelPermission
                     {
                         deletedElementsMap[element.ElementId] = element;
                     }
-                    foreach (ExtActiveWorkset element in aeSnapshot.UpdatedWorksets)
+                    foreach (ExtActiveWorkset workset in aeSnapshot.UpdatedWorksets)
                     {
-                        updatedWorksetsMap[element.WorksetId] = element;
+                        updatedWorksetsMap[workset.WorksetId] = workset;
                     }
-                    foreach (ExtActiveWorkset element in aeSnapshot.DeletedWorksets)
+                    foreach (ExtActiveWorkset workset in aeSnapshot.DeletedWorksets)
                     {
-                        deletedWorksetsMap[element.WorksetId] = element;
+                        deletedWorksetsMap[workset.WorksetId] = workset;
                     }
                 }
 
@@ -338,9 +338,9 @@ namespace RSCloudClient.ModelPermission
             UpdateCombinedActiveElementInfo(permissionsUpdates, deletedElements);
 
             // Updated worksets.
-            UpdateCombinedActiveWorsetInfo(permissionsUpdates, updatedWorksets);
+            UpdateCombinedActiveWorksetInfo(permissionsUpdates, updatedWorksets);
             // Deleted worksets.
-            UpdateCombinedActiveWorsetInfo(permissionsUpdates, deletedWorksets);
+            UpdateCombinedActiveWorksetInfo(permissionsUpdates, deletedWorksets);
 
             // Owned elements.
             UpdateOwnedElements(permissionsUpdates, getAllPermissionsResponse.Ownership.OwnedElements);
@@ -381,7 +381,7 @@ namespace RSCloudClient.ModelPermission
             }
         }
 
-        private static void UpdateCombinedActiveWorsetInfo(ExtPermissionUpdates permissionUpdates, IEnumerable<ExtActiveWorkset> activeWorksets)
+        private static void UpdateCombinedActiveWorksetInfo(ExtPermissionUpdates permissionUpdates, IEnumerable<ExtActiveWorkset> activeWorksets)
         {
             foreach (var activeWorkset in activeWorksets)
             {

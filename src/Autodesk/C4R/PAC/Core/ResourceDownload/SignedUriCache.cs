@@ -78,16 +78,16 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
             }
         }
 
-        public void SetItemProcessed(ModelDataResourceInfo resource, long timeSpan)
+        public void SetItemProcessed(ModelDataResourceInfo resource, long elapsedMilliseconds)
         {
 
             lock (_lock)
             {
                 // Removing finished entries keeps the head of the list on resources that still
                 // need URIs.
-                var entry = _cacheEntries.Single(entry => entry.ResourceInfo == resource);
+                var entry = _cacheEntries.Single(i => i.ResourceInfo == resource);
                 _totalSize += entry.ResourceSize;
-                _totalTime += timeSpan;
+                _totalTime += elapsedMilliseconds;
                 _cacheEntries.Remove(entry);
             }
         }
@@ -135,7 +135,7 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
         private int CalculateAverageAmountOfResources()
         {
             int amount = 0;
-            ulong totalSize = 0;
+            ulong batchDataAmount = 0;
 
             // With no downloads measured yet, the batch falls back to the initial size.
             if (_totalSize == 0 || _totalTime == 0)
@@ -153,11 +153,11 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
             {
                 // The resource that crosses the limit is still included, so the batch is never
                 // empty while entries remain, unless the rate rounded to 0.
-                if (acceptableDataAmount <= totalSize)
+                if (acceptableDataAmount <= batchDataAmount)
                 {
                     break;
                 }
-                totalSize += resource.ResourceSize;
+                batchDataAmount += resource.ResourceSize;
                 amount++;
             }
             DataStorageClientUtils.LogMessage($"REVIT-Client: An average downloading speed is {averageDownloadRate} bytes per millisecond. {DateTime.UtcNow}");
