@@ -204,7 +204,7 @@ namespace DataStorageClient
             }
             catch (Exception e)
             {
-                handleException(e, (ServiceSessionToken)token);
+                handleException(e, token);
             }
             return false;
         }

@@ -50,7 +50,7 @@ namespace DataStorageClient
 
             // 1. Call RS to query ModelIdentity and DataFormatVersion
             ServiceSessionToken sessionTokenForIdentifyServerModel =
-                new ServiceSessionToken((string)strUserName, (string)strSSO_UserName, strSSO_AccessToken,
+                new ServiceSessionToken(strUserName, strSSO_UserName, strSSO_AccessToken,
                 Environment.MachineName, Guid.NewGuid().ToString(), "", "", projectGUIDAsString);
 
             // Identify the model
@@ -265,7 +265,7 @@ namespace DataStorageClient
                 try
                 {
                     var sessionTokenForBeginReadModelData = DataStorageClientUtils.createServiceModelSessionToken("BeginReadData", sessionToken.ProjectGUID,
-                        modelIdentityForAccess, centralModelLoc, (string)sessionToken.UserName, (string)sessionToken.SSO_UserName, sessionToken.SSO_AccessToken,
+                        modelIdentityForAccess, centralModelLoc, sessionToken.UserName, sessionToken.SSO_UserName, sessionToken.SSO_AccessToken,
                         Environment.MachineName);
 
                     bool outdated;
@@ -353,7 +353,7 @@ namespace DataStorageClient
                             modelDataAccessToken,
                             resourceInfoList,
                             downloadTempDir,
-                            (string)sessionToken.UserName, (string)sessionToken.SSO_UserName, sessionToken.SSO_AccessToken);
+                            sessionToken.UserName, sessionToken.SSO_UserName, sessionToken.SSO_AccessToken);
 
                 }
                 catch (Exception e)
@@ -382,7 +382,7 @@ namespace DataStorageClient
                                                                                                 sessionToken.ProjectGUID,
                                                                                                 modelIdentityForAccess,
                                                                                                 centralModelLoc,
-                                                                                                (string)sessionToken.UserName, (string)sessionToken.SSO_UserName, sessionToken.SSO_AccessToken,
+                                                                                                sessionToken.UserName, sessionToken.SSO_UserName, sessionToken.SSO_AccessToken,
                                                                                                 Environment.MachineName);
 
                         // Inform the service to stop updating the file. Whether succeed or fail, RS will remove this update entry in the end.
@@ -517,7 +517,7 @@ namespace DataStorageClient
             ServiceModelSessionToken sessionTokenForModelDataFormatVersion =
                 DataStorageClientUtils.createServiceModelSessionToken("ModelDataFormatVersion", sessionToken.ProjectGUID,
                                                                       modelIdentityForAccess, centralModelLoc,
-                                                                      (string)sessionToken.UserName, (string)sessionToken.SSO_UserName, sessionToken.SSO_AccessToken,
+                                                                      sessionToken.UserName, sessionToken.SSO_UserName, sessionToken.SSO_AccessToken,
                                                                       Environment.MachineName);
 
             return DataStorageDataClient.ModelDataFormatVersion(sessionTokenForModelDataFormatVersion);
@@ -620,7 +620,7 @@ namespace DataStorageClient
                         }
                         catch (CollaborationNotAvailableExternalResourceException exp)
                         {
-                            DataStorageClientUtils.LogMessage((Exception)exp);
+                            DataStorageClientUtils.LogMessage(exp);
                             DataStorageClientUtils.LogMessage(string.Format("Thread \"{0}\" terminating due to external resource error.", ThreadName));
                             // An external resource error ends the loop at once because Result is
                             // no longer Pending.

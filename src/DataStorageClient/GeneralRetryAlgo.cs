@@ -98,7 +98,7 @@ namespace DataStorageClient
                                 //Model was moved or deleted.
                                 //Extract the ModelIdentity from the exception and delete the ModelInfo from the cache.
 
-                                String[] fields = ex.Message.ToString().Split(new char[] { '(', ')' }, StringSplitOptions.RemoveEmptyEntries);
+                                String[] fields = ex.Message.Split(new char[] { '(', ')' }, StringSplitOptions.RemoveEmptyEntries);
 
                                 if (fields.Length == 2)
                                 {

@@ -109,7 +109,7 @@ namespace DataStorageClient
             t = (T)argList[2];
             // Convert.ToBoolean turns a null return (intercepted failure) into false instead of
             // throwing.
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         public delegate
@@ -125,7 +125,7 @@ namespace DataStorageClient
             u = default(U);
             argList = WorkerMethodForRetrying(del, s, t, u);
             u = (U)argList[3];
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         public delegate
@@ -145,7 +145,7 @@ namespace DataStorageClient
             argList = WorkerMethodForRetrying(del, s, t, u);
             t = (T)argList[2];
             u = (U)argList[3];
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         public delegate
@@ -167,7 +167,7 @@ namespace DataStorageClient
             argList = WorkerMethodForRetrying(del, s, t1, t2, u1, u2);
             u1 = (U)argList[4];
             u2 = (U)argList[5];
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         public delegate
@@ -185,7 +185,7 @@ namespace DataStorageClient
             argList = WorkerMethodForRetrying(del, s, t, u, v);
 
             v = (V)argList[4];
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         public delegate
@@ -226,7 +226,7 @@ namespace DataStorageClient
             t = (T)argList[2];
             u = (U)argList[3];
             v = (V)argList[4];
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         public delegate
@@ -245,7 +245,7 @@ namespace DataStorageClient
             argList = WorkerMethodForRetrying(del, s, t, u, v1, v2, w);
 
             w = (W)argList[6];
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         public delegate
@@ -264,7 +264,7 @@ namespace DataStorageClient
             argList = WorkerMethodForRetrying(del, s, t, u, v1, v2, w, x);
 
             x = (X)argList[7];
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         public delegate
@@ -310,7 +310,7 @@ namespace DataStorageClient
             u1 = (U)argList[3];
             u2 = (U)argList[4];
             v = (V)argList[5];
-            return Convert.ToBoolean((Object)argList[0]);
+            return Convert.ToBoolean(argList[0]);
         }
 
         #endregion

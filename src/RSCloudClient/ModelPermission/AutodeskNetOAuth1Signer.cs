@@ -35,7 +35,7 @@ namespace RSCloudClient.ModelPermission
                 using (NativeExceptionHelper exceptionHelper =
                   new NativeExceptionHelper(new KeyValuePair<string, Exception>(
                     "RevitServerUnauthenticatedUserNativeException",
-                    (Exception)new UnauthenticatedClientUserException())))
+                    new UnauthenticatedClientUserException())))
                 {
                     string Username = string.Empty;
                     string Password = string.Empty;

@@ -25,7 +25,7 @@ namespace RSCloudClient.ModelPermission
         protected override void AddClient(ServiceCollection sc, RestClientOptions restOptions)
         {
             // Add http pipeline modifiers
-            var pipelineModifiers = (restOptions as PipelineOptions).PipelineModifiers ??= new List<Action<IRestClientPipeline, IServiceProvider>>();
+            var pipelineModifiers = restOptions.PipelineModifiers ??= new List<Action<IRestClientPipeline, IServiceProvider>>();
             // Handler yielding is turned off for this pipeline; the cast assumes the pipeline is a
             // request pipeline.
             pipelineModifiers.Add((pipe, provider) => (pipe as IRestRequestClientPipeline).Options.YieldPerHandler = false);

@@ -30,7 +30,7 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
             _signedDataUriCache.AddItems(resourcesMap);
             // Used only when the cache has no URI for a resource; it fetches a single signed URI
             // with up to 5 attempts.
-            _mRetry = new Retry(new GeneralRetryAlgo((uint)5), true);
+            _mRetry = new Retry(new GeneralRetryAlgo(5u), true);
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
         {
             _cacheEntries = new List<SignedUriCacheEntry>();
             _accessToken = accessToken;
-            _mRetry = new Retry(new GeneralRetryAlgo((uint)5), true);
+            _mRetry = new Retry(new GeneralRetryAlgo(5u), true);
         }
 
         public void AddItems(IList<KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata>> modelData)
