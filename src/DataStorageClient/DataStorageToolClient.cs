@@ -659,7 +659,7 @@ namespace DataStorageClient
                 {
                     // Only TaskCanceledException counts as retryable, which is how the timeouts
                     // mentioned below show up here.
-                    if ((e as System.Threading.Tasks.TaskCanceledException) is System.Threading.Tasks.TaskCanceledException)
+                    if (e is System.Threading.Tasks.TaskCanceledException)
                         return true;
 
                     return false;

@@ -443,7 +443,7 @@ namespace DataStorageClient
 
         public bool CheckForPreemptiveCommit(ServiceModelSessionToken smsToken, ModelDataAccessToken mdaToken)
         {
-            DataStorageClientUtils.LogMessage(string.Format("Checking for Pre-emptive commit from another user"));
+            DataStorageClientUtils.LogMessage("Checking for Pre-emptive commit from another user");
 
             return this.mRetry.FuncWith2Params<bool, ServiceModelSessionToken, ModelDataAccessToken>(ModelServiceClientImplementation.CheckForPreemptiveCommit, smsToken, mdaToken);
         }

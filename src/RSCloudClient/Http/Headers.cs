@@ -12,7 +12,6 @@ namespace RSCloudClient.Http
         /// </summary>
         static Headers()
         {
-            _userAgent = "";
             _userAgent = AutoNameService.getProductReleaseName().Replace(" ", ".") + "/" + AutoNameService.getVersionBuild();
         }
 

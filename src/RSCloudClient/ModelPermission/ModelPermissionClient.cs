@@ -74,9 +74,7 @@ namespace RSCloudClient.ModelPermission
                 Users = userIdsToRelinquish
             };
 
-            var futureResponse = await client.RelinquishUsersAsync(relinquishUsersRequest, CancellationToken.None).ConfigureAwait(false);
-            var result = futureResponse;
-            RelinquishUsersResponse relinquishUsersResponse = result;
+            await client.RelinquishUsersAsync(relinquishUsersRequest, CancellationToken.None).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -126,9 +124,7 @@ namespace RSCloudClient.ModelPermission
             // exception.
             try
             {
-                var futureResponse = await client.GetUsersWithPermissionsAsync(request, CancellationToken.None).ConfigureAwait(false);
-                var result = futureResponse;
-                GetUsersWithPermissionsResponse response = result;
+                GetUsersWithPermissionsResponse response = await client.GetUsersWithPermissionsAsync(request, CancellationToken.None).ConfigureAwait(false);
 
                 return response.Users;
             }

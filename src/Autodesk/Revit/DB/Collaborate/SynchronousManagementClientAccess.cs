@@ -21,8 +21,7 @@ namespace Autodesk.Revit.DB.Collaborate
 			foreach (var model in models)
 			{
 				// A match on model id alone is enough. The list was already scoped to the project.
-				if (model.Id != modelId) continue;
-				return true;
+				if (model.Id == modelId) return true;
 			}
 			return false;
 		}

@@ -123,10 +123,9 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
                             resourceToDownload.SessionToken, resourceToDownload.ModelDataAccessToken, resourceToDownload.ResourceInfo);
             }
 
-            var modelDataUri = dataUri;
-            if (modelDataUri != null)
+            if (dataUri != null)
             {
-                DownloadFileFromRSStorage(resourceToDownload.SessionToken, modelDataUri, resourceToDownload.LocalDataFile);
+                DownloadFileFromRSStorage(resourceToDownload.SessionToken, dataUri, resourceToDownload.LocalDataFile);
             }
             else
             {
