@@ -48,12 +48,12 @@ namespace RSCloudClient.Threading
         /// </summary>
         public static int WaitAnyHandles(WaitHandle[] handles)
         {
-            // 0x102 is WaitHandle.WaitTimeout; the loop keeps going until a handle is signaled.
-            int result = 0x102; // WaitHandle.WaitTimeout
+            // The loop keeps going until a handle is signaled.
+            int result = WaitHandle.WaitTimeout;
             if (ToSliceWait())
             {
                 while ((result = WaitHandle.WaitAny(handles, WaitSliceInMS)) ==
-                       0x102)
+                       WaitHandle.WaitTimeout)
                 {
                     Application.DoEvents();
                 }

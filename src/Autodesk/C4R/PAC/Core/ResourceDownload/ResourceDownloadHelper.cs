@@ -1,5 +1,6 @@
 using Autodesk.RevitServer.Storage;
 using Autodesk.Bcg.Http;
+using Autodesk.Revit.CloudWorksharing.ModelOperations.Exceptions;
 using DataStorageClient;
 using DataStorageClient.Exceptions;
 using System;
@@ -70,7 +71,7 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
                         {
                             // A refreshed URI that is still forbidden means the stored resource
                             // itself cannot be reached.
-                            throw new ServerModelCorruptedException("Model missing bundle from S3", ex.InnerException);
+                            throw new ServerModelCorruptedException(ExceptionConstants.BundleMissingException, ex.InnerException);
                         }
                     }
 
@@ -102,7 +103,7 @@ namespace Autodesk.C4R.PAC.Core.ResourceDownload
             const int lowDiskSpace = 112;
             if (lowWord == lowDiskSpace)
             {
-                throw new InsufficientResourcesException("Low disk space", ex);
+                throw new InsufficientResourcesException(ExceptionConstants.LowDiskSpaceException, ex);
             }
 
             // Any other IOException is rethrown as is, so callers still see the original disk
