@@ -23,7 +23,7 @@ namespace DataStorageClient
             // for those two types this method leaves the headers as they are.
             try
             {
-                // A = no updates required for the optimized calls
+                // No updates required for the optimized calls
                 if (!(action is BasicHttpBufferAction || action is BasicHttpStreamAction))
                 {
                     // Remove existing OAuth header 

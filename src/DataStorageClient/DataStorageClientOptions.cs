@@ -4,8 +4,8 @@ namespace DataStorageClient
     {
         private const string DataStorageClientSection = "DataStorageClient";
 
-        // The number of elements to checkout which triggers compression. A negative number means never compress.
         private static bool s_isOptionsLoaded = false;
+        // The number of elements to checkout which triggers compression. A negative number means never compress.
         /// <summary>
         /// Defaults to -1, so when the profile has no value compression stays off.
         /// </summary>

@@ -111,7 +111,7 @@ namespace DataStorageClient
 
                     ICollection<ModelDataResourceInfo> deletedResources = downloadResult.Item3;
 
-                    // L. Recreate rvt file.
+                    // 4. Recreate rvt file.
 
                     try
                     {
