@@ -534,10 +534,10 @@ namespace DataStorageClient
         public static bool IsDataLocked(ServiceModelSessionToken sessionToken)
         {
             //special retryObj
-            Retry unlockRetry = new Retry(new GeneralRetryAlgo(5u), false);
+            Retry lockCheckRetry = new Retry(new GeneralRetryAlgo(5u), false);
             try
             {
-                return unlockRetry.FuncWith1Params(DataStorageDataClientImplementation.IsDataLocked, sessionToken);
+                return lockCheckRetry.FuncWith1Params(DataStorageDataClientImplementation.IsDataLocked, sessionToken);
             }
             catch (Exception e)
             {

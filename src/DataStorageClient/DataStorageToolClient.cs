@@ -78,30 +78,30 @@ namespace DataStorageClient
                 // Reset the cached load flag
                 bIsRepairAttempt = false;
 
-                Stopwatch stopWatch_precheck = new Stopwatch();
-                stopWatch_precheck.Start();
+                Stopwatch stopWatch_step = new Stopwatch();
+                stopWatch_step.Start();
                 ModelVersion latestLocalVersion = precheckCache(cachedCentralRvtPath);
-                stopWatch_precheck.Stop();
-                Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ElapsedTimeInMilliseconds, stopWatch_precheck.ElapsedMilliseconds.ToString());
+                stopWatch_step.Stop();
+                Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ElapsedTimeInMilliseconds, stopWatch_step.ElapsedMilliseconds.ToString());
                 Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ActionDetails, "Pre-check cache");
                 Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.OperationStatus, "ok");
                 // Each timed step adds its facets and then logs them as one analytics request; the
                 // stopwatch is restarted for the next step so each entry covers one phase only.
                 Skyscraper.LogAnalyticsRequest(false);
 
-                stopWatch_precheck.Restart();
+                stopWatch_step.Restart();
                 Tuple<Guid, string, ICollection<ModelDataResourceInfo>> downloadResult = downloadResourcesIntoTempFolder(
                                                                         sessionTokenForIdentifyServerModel,
                                                                         centralModelLoc,
                                                                         latestLocalVersion,
                                                                         modelIdentityForAccess);
-                stopWatch_precheck.Stop();
-                Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ElapsedTimeInMilliseconds, stopWatch_precheck.ElapsedMilliseconds.ToString());
+                stopWatch_step.Stop();
+                Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ElapsedTimeInMilliseconds, stopWatch_step.ElapsedMilliseconds.ToString());
                 Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ActionDetails, "Download Resources");
                 Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.OperationStatus, "ok");
                 Skyscraper.LogAnalyticsRequest(false);
 
-                stopWatch_precheck.Restart();
+                stopWatch_step.Restart();
                 if (downloadResult != null)
                 {
                     Guid episodeGuid = downloadResult.Item1;
@@ -170,8 +170,8 @@ namespace DataStorageClient
                 }
                 catch(Exception) { }
 
-                stopWatch_precheck.Stop();
-                Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ElapsedTimeInMilliseconds, stopWatch_precheck.ElapsedMilliseconds.ToString());
+                stopWatch_step.Stop();
+                Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ElapsedTimeInMilliseconds, stopWatch_step.ElapsedMilliseconds.ToString());
                 Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.ActionDetails, "Generate RVT from downloaded resources");
                 Skyscraper.AddAnalyticsData(SkyscraperFacetConstants.OperationStatus, "ok");
                 Skyscraper.LogAnalyticsRequest(false);
